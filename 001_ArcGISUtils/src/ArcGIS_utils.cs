@@ -1604,6 +1604,29 @@ namespace ArcGIS_Utils
         }
 
         /// <summary>
+        /// The smallest distance from p to the layer's features, with that feature and the nearest
+        /// point on it. With no features the distance is -1 and both are null.
+        /// </summary>
+        public static double GetShortestDistance(IFeatureLayer pFL, IPoint p, out IFeature pNearestFeat, out IPoint pNearestPt) {
+            double minDist = -1;
+            pNearestFeat = null;
+            pNearestPt = null;
+            IFeatureCursor pFC = pFL.Search(null, false);
+            IFeature pFeat = pFC.NextFeature();
+            while(pFeat != null) {
+                IProximityOperator pProx = pFeat.Shape as IProximityOperator;
+                double dist = pProx.ReturnDistance(p);
+                if(minDist < 0 || dist < minDist) {
+                    minDist = dist;
+                    pNearestFeat = pFeat;
+                    pNearestPt = pProx.ReturnNearestPoint(p, esriSegmentExtension.esriNoExtension);
+                }
+                pFeat = pFC.NextFeature();
+            }
+            return minDist;
+        }
+
+        /// <summary>
         /// A new spatial index over the whole layer extent is built on every call.
         /// </summary>
         public static bool IntersectionCheck(IFeatureLayer pFL, ILine pLine) {
