@@ -24,13 +24,61 @@ namespace AWAS.Tests
 
         private static void Write(string folder, string name, params Geometry[] shapes)
         {
-            Shapefile.WriteAllFeatures(shapes.Select((g, i) => (IFeature)new Feature(g, new AttributesTable { { "Id", i + 1 } })),
-                Path.Combine(folder, name + ".shp"));
+            Write(folder, name, null, shapes);
+        }
+
+        /// <summary>Each shape gets an Id, and a field named extra holding 0 when one is named.</summary>
+        private static void Write(string folder, string name, string extra, params Geometry[] shapes)
+        {
+            Shapefile.WriteAllFeatures(shapes.Select((g, i) =>
+                {
+                    AttributesTable attributes = new AttributesTable { { "Id", i + 1 } };
+                    if (extra != null)
+                        attributes.Add(extra, 0.0);
+                    return (IFeature)new Feature(g, attributes);
+                }), Path.Combine(folder, name + ".shp"));
         }
 
         public static void Points(string folder, string name, params double[] xy)
         {
-            Write(folder, name, Enumerable.Range(0, xy.Length / 2).Select(i => (Geometry)Factory.CreatePoint(new Coordinate(xy[2 * i], xy[2 * i + 1]))).ToArray());
+            PointsWith(folder, name, null, xy);
+        }
+
+        public static void PointsWith(string folder, string name, string extra, params double[] xy)
+        {
+            Write(folder, name, extra, Enumerable.Range(0, xy.Length / 2).Select(i => (Geometry)Factory.CreatePoint(new Coordinate(xy[2 * i], xy[2 * i + 1]))).ToArray());
+        }
+
+        public static IAttributesTable[] Read(string folder, string name)
+        {
+            return Shapefile.ReadAllFeatures(Path.Combine(folder, name + ".shp")).Select(f => f.Attributes).ToArray();
+        }
+
+        /// <summary>A .prj in the given linear unit beside every shapefile of the folder.</summary>
+        public static void Units(string folder, string unit, double metres)
+        {
+            foreach (string shp in Directory.GetFiles(folder, "*.shp"))
+                File.WriteAllText(Path.ChangeExtension(shp, ".prj"), "PROJCS[\"Local\",GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]],PROJECTION[\"Transverse_Mercator\"],UNIT[\"" + unit + "\"," + metres + "]]");
+        }
+
+        /// <summary>
+        /// The usual scene, in meters: a square aquifer 0..100, the river along y = 10, wells at
+        /// (50,40) and (20,70), and a grid "trans" of 10 m cells whose value is 10 in the row at the
+        /// south edge and 10 more each row to the north.
+        /// </summary>
+        public static string Scene()
+        {
+            string folder = NewFolder();
+            PointsWith(folder, "wells", "totdist", 50, 40, 20, 70);
+            Lines(folder, "river", new double[] { 0, 10, 100, 10 });
+            Polygon(folder, "aquifer", 0, 0, 0, 100, 100, 100, 100, 0);
+            Units(folder, "Meter", 1);
+            float[,] rows = new float[10, 10];
+            for (int r = 0; r < 10; r++)
+                for (int c = 0; c < 10; c++)
+                    rows[r, c] = 10 * (10 - r);
+            Grid(folder, "trans", 0, 0, 10, rows);
+            return folder;
         }
 
         /// <summary>One polyline a coordinate list, each list x1, y1, x2, y2, ...</summary>
@@ -67,5 +115,81 @@ namespace AWAS.Tests
         {
             return (T)parent.Controls.Find(name, true)[0];
         }
+    }
+}
+
+namespace AWAS.Tests
+{
+    using System.Collections.Generic;
+    using System.Reflection;
+    using AWAS.Example;
+    using ESRI.ArcGIS.ArcMapUI;
+    using ESRI.ArcGIS.Carto;
+    using Microsoft.Win32;
+
+    /// <summary>
+    /// The tool joined as the example joins it, on the saved settings given (over the usual ones):
+    /// the map of a folder, the tool made current and clicked, and its panel.
+    /// </summary>
+    internal sealed class Session : IDisposable
+    {
+        public readonly MxApplicationClass App;
+        public readonly AWAS_V3 Tool = new AWAS_V3();
+        public readonly CP Panel;
+        public readonly MapClass Map;
+        /// <summary>The message boxes shown, each as "caption: text".</summary>
+        public readonly List<string> Boxes = new List<string>();
+
+        public Session(string folder, params string[] settings)
+        {
+            string[] usual = { "TransGrid", "trans", "River", "river", "Boundary", "aquifer", "Tributaries", "<ignore>",
+                "WaterTableGrid", "<ignore>", "PointTheme", "wells", "UseShortestDist", "0", "CheckRiverBetweenBoundary", "1",
+                "DeleteOldGraphics", "0", "ArithmeticMean", "1", "HarmonicMean", "1", "TransmissivityKeepZeroVals", "1" };
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\PELRIMEX\\AWAS_ARCGIS"))
+                foreach (string[] pairs in new[] { usual, settings })
+                    for (int i = 0; i < pairs.Length; i += 2)
+                        key.SetValue(pairs[i], pairs[i + 1]);
+            App = Program.Load(folder);
+            Map = ((MxDocumentClass)App.Document).Map;
+            Tool.OnCreate(App);
+            App.CurrentTool = Tool;
+            Tool.OnClick();
+            Panel = Application.OpenForms.OfType<CP>().Last();
+        }
+
+        public T Find<T>(string name) where T : Control { return Layers.Find<T>(Panel, name); }
+
+        /// <summary>A left click at the map point; gives the text of the balloon it placed.</summary>
+        public string Click(int x, int y)
+        {
+            IElement last = Map.Elements.LastOrDefault();
+            WithBoxes(() => Tool.OnMouseDown(1, 0, x, y));
+            return Program.BalloonText(Map, last);
+        }
+
+        public void Calculate()
+        {
+            WithBoxes(() => Find<Button>("cmdCalculate").PerformClick());
+        }
+
+        /// <summary>Runs the action, closing each message box that it shows.</summary>
+        public void WithBoxes(Action action)
+        {
+            Timer timer = new Timer { Interval = 20 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is CP)).ToList())
+                {
+                    FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Boxes.Add(box.Text + ": " + (text == null ? "" : text.GetValue(box)));
+                    box.Close();
+                }
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Dispose(); }
+        }
+
+        public void Dispose() { Panel.Close(); }
     }
 }

@@ -61,15 +61,29 @@ namespace ESRI.ArcGIS.Carto
         public IEnvelope Extent { get { return ((IGeoDataset)FeatureClass).Extent; } }
         public IFields Fields { get { return FeatureClass.Fields; } }
 
-        /// <summary>The features chosen on the map; ArcMap's user selects them, here nobody has.</summary>
-        public ISelectionSet SelectionSet { get; } = new SelectionSetClass();
+        /// <summary>The features chosen on the map: none until some are added.</summary>
+        public ISelectionSet SelectionSet { get { return selection ?? (selection = new SelectionSetClass(this)); } }
+        private ISelectionSet selection;
     }
 
     internal class SelectionSetClass : ISelectionSet
     {
-        internal readonly List<IFeature> Selected = new List<IFeature>();
-        public int Count { get { return Selected.Count; } }
-        public void Search(IQueryFilter filter, bool recycling, out ICursor cursor) { cursor = new FeatureCursorClass(Selected); }
+        private readonly IFeatureLayer layer;
+        private readonly List<int> oids = new List<int>();
+        internal SelectionSetClass(IFeatureLayer layer) { this.layer = layer; }
+
+        public int Count { get { return oids.Count; } }
+        public void Add(int OID) { oids.Add(OID); }
+
+        public void Search(IQueryFilter filter, bool recycling, out ICursor cursor)
+        {
+            List<IFeature> selected = new List<IFeature>();
+            IFeatureCursor all = layer.Search(filter, recycling);
+            for (IFeature f = all.NextFeature(); f != null; f = all.NextFeature())
+                if (oids.Contains(f.OID))
+                    selected.Add(f);
+            cursor = new FeatureCursorClass(selected);
+        }
     }
 
     public class RasterLayerClass : IRasterLayer, IGeoDataset

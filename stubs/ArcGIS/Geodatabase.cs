@@ -139,6 +139,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public interface ISelectionSet
     {
         int Count { get; }
+        void Add(int OID);
         void Search(IQueryFilter filter, bool recycling, out ICursor cursor);
     }
 
