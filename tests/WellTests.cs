@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace AWAS.Tests
         internal static List<string> Lines(MapClass map)
         {
             return map.Elements.OfType<LineElementClass>().Select(e => (IPointCollection)e.Geometry)
-                .Select(pc => string.Join(", ", Enumerable.Range(0, pc.PointCount).Select(i => pc.get_Point(i).X + " " + pc.get_Point(i).Y)))
+                .Select(pc => string.Join(", ", Enumerable.Range(0, pc.PointCount).Select(i => Math.Round(pc.get_Point(i).X, 6) + " " + Math.Round(pc.get_Point(i).Y, 6))))
                 .ToList();
         }
 

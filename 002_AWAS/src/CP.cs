@@ -1181,7 +1181,7 @@ namespace AWAS
                     }
                 }
             }
-            else
+            else if (dir != 0)
             {
                 ret[0] = -1;
                 // -1 in both entries tells callers that no water-table result exists for this

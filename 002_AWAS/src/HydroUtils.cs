@@ -36,10 +36,9 @@ namespace AWAS
 			set 
 			{
 				waterTableRL = value;
-				// The rasters are derived only once: setting a different water table later keeps
-				// the flow direction and accumulation of the first layer, because flowDirRaster is
-				// no longer null.
-				if(waterTableRL != null && flowDirRaster == null)
+				// The rasters are derived again for each water table set, so a newly chosen grid
+				// takes effect.
+				if(waterTableRL != null)
 				{
 					IHydrologyOp hydroOp = new RasterHydrologyOpClass();
 

@@ -13,10 +13,72 @@ namespace ESRI.ArcGIS.SpatialAnalyst
         IGeoDataset FlowAccumulation(IGeoDataset directionRaster, ref object weightRaster);
     }
 
+    /// <summary>
+    /// Flow over a grid by the eight-direction codes: 1 east, 2 south-east, 4 south, 8 south-west,
+    /// 16 west, 32 north-west, 64 north, 128 north-east, with row 0 at the north edge.
+    /// </summary>
     public class RasterHydrologyOpClass : IHydrologyOp
     {
-        public IGeoDataset FlowDirection(IGeoDataset surface, bool forceFlowAtEdge, bool createDrop) { throw new NotImplementedException(); }
-        public IGeoDataset FlowAccumulation(IGeoDataset directionRaster, ref object weightRaster) { throw new NotImplementedException(); }
+        private static readonly int[] Dx = { 1, 1, 0, -1, -1, -1, 0, 1 };
+        private static readonly int[] Dy = { 0, 1, 1, 1, 0, -1, -1, -1 };
+
+        /// <summary>
+        /// Each cell gets the code of its steepest downhill neighbour in the grid, a diagonal drop
+        /// divided by the diagonal's length; of equal drops the lowest code wins. A cell with no lower
+        /// neighbour gets 0. NODATA cells stay NODATA and are no neighbours.
+        /// </summary>
+        public IGeoDataset FlowDirection(IGeoDataset surface, bool forceFlowAtEdge, bool createDrop)
+        {
+            GridData z = ((GridRaster)surface).Grid;
+            GridData dir = z.Like(rstPixelType.PT_LONG);
+            for (int x = 0; x < z.Width; x++)
+                for (int y = 0; y < z.Height; y++)
+                {
+                    double steepest = 0;
+                    dir.Cells[x, y] = float.IsNaN(z.Cells[x, y]) ? float.NaN : 0;
+                    for (int k = 0; k < 8 && !float.IsNaN(z.Cells[x, y]); k++)
+                    {
+                        if (!z.Holds(x + Dx[k], y + Dy[k]))
+                            continue;
+                        double drop = (z.Cells[x, y] - z.Cells[x + Dx[k], y + Dy[k]]) / (k % 2 == 1 ? Math.Sqrt(2) : 1);
+                        if (drop > steepest)
+                        {
+                            steepest = drop;
+                            dir.Cells[x, y] = 1 << k;
+                        }
+                    }
+                }
+            return new GridRaster(dir);
+        }
+
+        /// <summary>
+        /// Each cell counts the cells that flow into it, directly or through others. With no weight
+        /// raster each cell counts once.
+        /// </summary>
+        public IGeoDataset FlowAccumulation(IGeoDataset directionRaster, ref object weightRaster)
+        {
+            GridData dir = ((GridRaster)directionRaster).Grid;
+            GridData acc = dir.Like(rstPixelType.PT_FLOAT);
+            for (int x = 0; x < dir.Width; x++)
+                for (int y = 0; y < dir.Height; y++)
+                    acc.Cells[x, y] = float.IsNaN(dir.Cells[x, y]) ? float.NaN : 0;
+            for (int x = 0; x < dir.Width; x++)
+                for (int y = 0; y < dir.Height; y++)
+                {
+                    int cx = x, cy = y;
+                    // A path is at most as long as the grid has cells.
+                    for (int steps = 0; steps < dir.Width * dir.Height && dir.Holds(cx, cy) && dir.Cells[cx, cy] > 0; steps++)
+                    {
+                        int k = (int)Math.Round(Math.Log(dir.Cells[cx, cy], 2));
+                        cx += Dx[k];
+                        cy += Dy[k];
+                        if (!dir.Holds(cx, cy))
+                            break;
+                        acc.Cells[cx, cy]++;
+                    }
+                }
+            return new GridRaster(acc);
+        }
     }
 }
 

@@ -127,8 +127,14 @@ namespace ESRI.ArcGIS.Geometry
 
         public ISpatialReference SpatialReference { get; set; }
         public abstract bool IsEmpty { get; }
-        internal abstract NtsGeometry ToNts();
         protected abstract GeometryBase Copy();
+        protected abstract NtsGeometry Build();
+
+        /// <summary>The NTS form; an empty geometry, or one with a NaN coordinate, is an empty collection.</summary>
+        internal NtsGeometry ToNts()
+        {
+            return IsEmpty ? Factory.CreateGeometryCollection() : Build();
+        }
 
         public IClone Clone()
         {
@@ -204,7 +210,7 @@ namespace ESRI.ArcGIS.Geometry
         public void PutCoords(double x, double y) { X = x; Y = y; }
         public void QueryCoords(out double x, out double y) { x = X; y = Y; }
         internal Coordinate Coordinate { get { return new Coordinate(X, Y); } }
-        internal override NtsGeometry ToNts() { return IsEmpty ? Factory.CreatePoint() : Factory.CreatePoint(Coordinate); }
+        protected override NtsGeometry Build() { return Factory.CreatePoint(Coordinate); }
         protected override GeometryBase Copy() { return new PointClass(X, Y); }
     }
 
@@ -305,7 +311,7 @@ namespace ESRI.ArcGIS.Geometry
 
     public class PolylineClass : PathBase, IPolyline
     {
-        internal override NtsGeometry ToNts()
+        protected override NtsGeometry Build()
         {
             if (Parts.Count == 1)
                 return LineOf(Parts[0]);
@@ -328,7 +334,7 @@ namespace ESRI.ArcGIS.Geometry
         }
 
         /// <summary>A ring turning counter-clockwise after a shell is a hole in it; any other ring starts a new polygon.</summary>
-        internal override NtsGeometry ToNts()
+        protected override NtsGeometry Build()
         {
             List<Polygon> polygons = new List<Polygon>();
             LinearRing shell = null;
@@ -374,12 +380,12 @@ namespace ESRI.ArcGIS.Geometry
             get { return Math.Atan2(ToPoint.Y - FromPoint.Y, ToPoint.X - FromPoint.X); }
         }
 
-        internal override NtsGeometry ToNts() { return LineOf(Parts[0]); }
+        protected override NtsGeometry Build() { return LineOf(Parts[0]); }
     }
 
     public class MultipointClass : PathBase
     {
-        internal override NtsGeometry ToNts()
+        protected override NtsGeometry Build()
         {
             return Factory.CreateMultiPointFromCoords(Parts.SelectMany(p => p).ToArray());
         }
@@ -414,7 +420,7 @@ namespace ESRI.ArcGIS.Geometry
 
         public void SnapToSpatialReference() { }
 
-        internal override NtsGeometry ToNts()
+        protected override NtsGeometry Build()
         {
             return Factory.ToGeometry(new Envelope(XMin, XMax, YMin, YMax));
         }

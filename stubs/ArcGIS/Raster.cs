@@ -76,6 +76,18 @@ namespace ESRI.ArcGIS.Geodatabase
         internal int Width { get { return Cells.GetLength(0); } }
         internal int Height { get { return Cells.GetLength(1); } }
 
+        /// <summary>Whether the cell is in the grid and holds a value.</summary>
+        internal bool Holds(int col, int row)
+        {
+            return col >= 0 && row >= 0 && col < Width && row < Height && !float.IsNaN(Cells[col, row]);
+        }
+
+        /// <summary>An empty grid of the same extent and cell size.</summary>
+        internal GridData Like(rstPixelType pixelType)
+        {
+            return new GridData { Cells = new float[Width, Height], XMin = XMin, YMin = YMin, CellSize = CellSize, PixelType = pixelType, SpatialReference = SpatialReference };
+        }
+
         /// <summary>Reads an ESRI ASCII grid; a missing file throws COMException.</summary>
         internal static GridData ReadAscii(string path)
         {
