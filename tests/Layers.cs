@@ -111,6 +111,26 @@ namespace AWAS.Tests
             }
         }
 
+        /// <summary>Runs the action, closing each message box that it shows; gives them as "caption: text".</summary>
+        public static System.Collections.Generic.List<string> Boxes(Action action)
+        {
+            var boxes = new System.Collections.Generic.List<string>();
+            Timer timer = new Timer { Interval = 20 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is CP)).ToList())
+                {
+                    var text = box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    boxes.Add(box.Text + ": " + (text == null ? "" : text.GetValue(box)));
+                    box.Close();
+                }
+            };
+            timer.Start();
+            try { action(); }
+            finally { timer.Dispose(); }
+            return boxes;
+        }
+
         public static T Find<T>(Control parent, string name) where T : Control
         {
             return (T)parent.Controls.Find(name, true)[0];
@@ -121,7 +141,6 @@ namespace AWAS.Tests
 namespace AWAS.Tests
 {
     using System.Collections.Generic;
-    using System.Reflection;
     using AWAS.Example;
     using ESRI.ArcGIS.ArcMapUI;
     using ESRI.ArcGIS.Carto;
@@ -172,22 +191,9 @@ namespace AWAS.Tests
             WithBoxes(() => Find<Button>("cmdCalculate").PerformClick());
         }
 
-        /// <summary>Runs the action, closing each message box that it shows.</summary>
         public void WithBoxes(Action action)
         {
-            Timer timer = new Timer { Interval = 20 };
-            timer.Tick += delegate
-            {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is CP)).ToList())
-                {
-                    FieldInfo text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    Boxes.Add(box.Text + ": " + (text == null ? "" : text.GetValue(box)));
-                    box.Close();
-                }
-            };
-            timer.Start();
-            try { action(); }
-            finally { timer.Dispose(); }
+            Boxes.AddRange(Layers.Boxes(action));
         }
 
         public void Dispose() { Panel.Close(); }

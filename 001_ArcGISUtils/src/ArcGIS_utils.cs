@@ -888,7 +888,7 @@ namespace ArcGIS_Utils
             // Put all layers in one array 
             IGeoFeatureLayer[] pAllLayers = new IGeoFeatureLayer[pBoundaryLayers.GetLength(0) + 1];
             pAllLayers[0] = pLayer;
-            for(int i = 0; i < pBoundaryLayers.GetUpperBound(0); i++)
+            for(int i = 0; i <= pBoundaryLayers.GetUpperBound(0); i++)
                 pAllLayers[i+1] = pBoundaryLayers[i];
             NearFeatData pNearFeat = new NearFeatData();
             // Each found point is written straight into pNearFeat's fields. A fresh NearFeatData
@@ -1000,7 +1000,7 @@ namespace ArcGIS_Utils
             }
             pSpatialFilter.SpatialRel = esriSpatialRelEnum.esriSpatialRelIntersects;
 
-            for ( int i = 0; i < pLayers.GetUpperBound(0); i++ ) {
+            for ( int i = 0; i <= pLayers.GetUpperBound(0); i++ ) {
                 IGeoFeatureLayer pGeoFeatLayer = pLayers[i];
                 pFeatCur = pGeoFeatLayer.SearchDisplayFeatures(pSpatialFilter, true);
 
@@ -1670,7 +1670,8 @@ namespace ArcGIS_Utils
             IConversionOp pRasOp = new RasterConversionOpClass();			
             pGS = pRasOp.RasterDataToPointFeatureData(pRExtracted as IGeoDataset, pWS, shapefilename);
 
-            IFeatureLayer pFLOut = pGS as IFeatureLayer;
+            IFeatureLayer pFLOut = new FeatureLayerClass();
+            pFLOut.FeatureClass = pGS as IFeatureClass;
 
             return pFLOut;
         }

@@ -50,7 +50,7 @@ namespace ESRI.ArcGIS.Carto
         public bool Valid { get { return FeatureClass != null; } }
         public IFeatureClass FeatureClass { get; set; }
         public IFeatureCursor Search(IQueryFilter filter, bool recycling) { return FeatureClass.Search(filter, recycling); }
-        public IFeatureCursor SearchDisplayFeatures(IQueryFilter filter, bool recycling) { throw new NotImplementedException(); }
+        public IFeatureCursor SearchDisplayFeatures(IQueryFilter filter, bool recycling) { return FeatureClass.Search(filter, recycling); }
 
         public ISpatialReference SpatialReference
         {
@@ -95,12 +95,18 @@ namespace ESRI.ArcGIS.Carto
         /// <summary>Reads an ESRI ASCII grid; a missing file throws COMException.</summary>
         public void CreateFromFilePath(string path)
         {
-            Raster = new GridRaster(GridData.ReadAscii(path));
+            GridData grid = GridData.ReadAscii(path);
+            Raster = new GridRaster(grid, new RasterDatasetClass(grid, path));
             Name = Path.GetFileNameWithoutExtension(path);
         }
 
-        public void CreateFromRaster(IRaster raster) { throw new NotImplementedException(); }
-        public void CreateFromDataset(IRasterDataset dataset) { throw new NotImplementedException(); }
+        public void CreateFromRaster(IRaster raster) { Raster = raster; }
+
+        public void CreateFromDataset(IRasterDataset dataset)
+        {
+            Raster = (IRaster)((IRasterBandCollection)dataset).Item(0);
+            Name = ((IDataset)dataset).Name;
+        }
         public ISpatialReference SpatialReference { get { return ((IGeoDataset)Raster).SpatialReference; } }
         public IEnvelope Extent { get { return ((IGeoDataset)Raster).Extent; } }
     }

@@ -1,5 +1,5 @@
 // Stand-in for ArcGIS (ArcObjects shapefile data source): a folder of shapefiles opened as a
-// workspace, each shapefile a feature class kept in memory and written back whole on Store.
+// workspace, each shapefile a feature class kept in memory and written back whole when it changes.
 // Reading and writing are handed on to NetTopologySuite.IO.Esri.Shapefile.
 using System;
 using System.Collections.Generic;
@@ -25,24 +25,31 @@ namespace ESRI.ArcGIS.DataSourcesFile
 
     internal class ShapefileWorkspace : IWorkspace, IFeatureWorkspace
     {
-        private readonly string folder;
-        internal ShapefileWorkspace(string folder) { this.folder = folder; }
+        internal readonly string Folder;
+        internal ShapefileWorkspace(string folder) { Folder = folder; }
 
         public IFeatureClass OpenFeatureClass(string name)
         {
-            string path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name));
+            string path = Path.Combine(Folder, Path.GetFileNameWithoutExtension(name));
             if (!File.Exists(path + ".shp"))
                 throw new COMException("Can't open feature class " + name);
             return new ShapefileFeatureClass(path);
         }
 
+        /// <summary>Writes an empty shapefile with the fields; the Shape field's definition gives its geometry type.</summary>
         public IFeatureClass CreateFeatureClass(string name, IFields fields, object clsid, object extClsid,
             esriFeatureType featureType, string shapeFieldName, string configKeyword)
         {
-            throw new NotImplementedException();
+            string path = Path.Combine(Folder, name);
+            List<FieldClass> list = ((FieldsClass)fields).List.Cast<FieldClass>().ToList();
+            GeometryDefClass shape = (GeometryDefClass)list.First(f => f.Type == esriFieldType.esriFieldTypeGeometry).GeometryDef;
+            ShapeType type = shape.GeometryType == esriGeometryType.esriGeometryPoint ? ShapeType.Point
+                : shape.GeometryType == esriGeometryType.esriGeometryPolygon ? ShapeType.Polygon : ShapeType.PolyLine;
+            ShapefileFeatureClass.Write(path, type, shape.SpatialReference, list.Where(f => f.Type != esriFieldType.esriFieldTypeGeometry), new object[0][]);
+            return new ShapefileFeatureClass(path);
         }
 
-        public IEnumDataset get_Datasets(esriDatasetType datasetType) { throw new NotImplementedException(); }
+        public IEnumDataset get_Datasets(esriDatasetType datasetType) { throw new NotSupportedException(); }
     }
 
     /// <summary>
@@ -67,6 +74,7 @@ namespace ESRI.ArcGIS.DataSourcesFile
                 foreach (var f in reader.Fields)
                 {
                     esriFieldType type = f.FieldType == DbfType.Character ? esriFieldType.esriFieldTypeString
+                        : f.FieldType == DbfType.Float ? esriFieldType.esriFieldTypeSingle
                         : f.FieldType == DbfType.Numeric && f.NumericScale == 0 && f.Length < 10 ? esriFieldType.esriFieldTypeInteger
                         : esriFieldType.esriFieldTypeDouble;
                     fields.AddField(new FieldClass { Name = f.Name, Type = type, Length = f.Length, Scale = f.NumericScale });
@@ -89,23 +97,25 @@ namespace ESRI.ArcGIS.DataSourcesFile
             switch (type)
             {
                 case esriFieldType.esriFieldTypeInteger: return Convert.ToInt32(value);
+                case esriFieldType.esriFieldTypeSingle: return Convert.ToSingle(value);
                 case esriFieldType.esriFieldTypeDouble: return Convert.ToDouble(value);
                 case esriFieldType.esriFieldTypeString: return Convert.ToString(value);
                 default: return value;
             }
         }
 
-        /// <summary>Writes every row back to the shapefile.</summary>
-        internal void Save()
+        /// <summary>Writes the rows (FID, Shape, then one value an attribute field) as a shapefile.</summary>
+        internal static void Write(string path, ShapeType type, ISpatialReference reference, IEnumerable<IField> attributes, IEnumerable<object[]> rows)
         {
-            var options = new ShapefileWriterOptions(shapeType);
-            if (SpatialReference is PrjSpatialReference)
-                options.Projection = ((PrjSpatialReference)SpatialReference).Wkt;
-            for (int i = 2; i < fields.FieldCount; i++)
+            var options = new ShapefileWriterOptions(type);
+            if (reference is PrjSpatialReference)
+                options.Projection = ((PrjSpatialReference)reference).Wkt;
+            foreach (FieldClass f in attributes)
             {
-                FieldClass f = (FieldClass)fields.get_Field(i);
                 if (f.Type == esriFieldType.esriFieldTypeInteger)
                     options.AddNumericInt32Field(f.Name);
+                else if (f.Type == esriFieldType.esriFieldTypeSingle)
+                    options.AddFloatField(f.Name);
                 else if (f.Type == esriFieldType.esriFieldTypeDouble)
                     options.AddNumericDoubleField(f.Name);
                 else
@@ -113,14 +123,19 @@ namespace ESRI.ArcGIS.DataSourcesFile
             }
             using (var writer = Shapefile.OpenWrite(path + ".shp", options))
             {
-                foreach (object[] row in Rows)
+                foreach (object[] row in rows)
                 {
                     writer.Geometry = ((GeometryBase)row[1]).ToNts();
-                    for (int i = 2; i < fields.FieldCount; i++)
+                    for (int i = 2; i < row.Length; i++)
                         writer.Fields[i - 2].Value = row[i];
                     writer.Write();
                 }
             }
+        }
+
+        internal void Save()
+        {
+            Write(path, shapeType, SpatialReference, fields.List.Skip(2), Rows);
         }
 
         public IFields Fields { get { return fields; } }
@@ -134,19 +149,31 @@ namespace ESRI.ArcGIS.DataSourcesFile
             Save();
         }
 
-        public void DeleteField(IField field) { throw new NotImplementedException(); }
+        public void DeleteField(IField field)
+        {
+            int index = fields.List.IndexOf(field);
+            fields.List.RemoveAt(index);
+            for (int i = 0; i < Rows.Count; i++)
+                Rows[i] = Rows[i].Where((v, j) => j != index).ToArray();
+            Save();
+        }
 
         public IFeatureCursor Search(IQueryFilter filter, bool recycling)
         {
             SpatialFilterClass spatial = filter as SpatialFilterClass;
-            return new FeatureCursorClass(Rows
+            return new ShapefileCursor(this, Rows
                 .Where(r => spatial == null || spatial.Geometry == null || spatial.Accepts((IGeometry)r[1]))
                 .Select(r => (IFeature)new ShapefileFeature(this, r)));
         }
 
-        public IFeatureCursor Update(IQueryFilter filter, bool recycling) { throw new NotImplementedException(); }
-        public IFeatureCursor Insert(bool useBuffering) { throw new NotImplementedException(); }
-        public IFeatureBuffer CreateFeatureBuffer() { throw new NotImplementedException(); }
+        public IFeatureCursor Update(IQueryFilter filter, bool recycling) { return Search(filter, recycling); }
+        public IFeatureCursor Insert(bool useBuffering) { return new ShapefileCursor(this, new IFeature[0]); }
+
+        public IFeatureBuffer CreateFeatureBuffer()
+        {
+            return new ShapefileFeature(this, new object[fields.FieldCount]);
+        }
+
         public int FeatureCount(IQueryFilter filter) { return Rows.Count; }
 
         public esriGeometryType ShapeType
@@ -177,40 +204,78 @@ namespace ESRI.ArcGIS.DataSourcesFile
         }
 
         public string Name { get { return Path.GetFileName(path); } }
-        public bool CanDelete() { throw new NotImplementedException(); }
-        public void Delete() { throw new NotImplementedException(); }
-        public IDataset Copy(string copyName, IWorkspace copyWorkspace) { throw new NotImplementedException(); }
+        public bool CanDelete() { return File.Exists(path + ".shp"); }
+
+        /// <summary>Deletes the shapefile's files.</summary>
+        public void Delete()
+        {
+            foreach (string ext in new[] { ".shp", ".shx", ".dbf", ".prj", ".cpg" })
+                File.Delete(path + ext);
+        }
+
+        public IDataset Copy(string copyName, IWorkspace copyWorkspace) { throw new NotSupportedException(); }
+    }
+
+    /// <summary>A cursor over a shapefile: updates, deletions and insertions are written back.</summary>
+    internal class ShapefileCursor : FeatureCursorClass
+    {
+        private readonly ShapefileFeatureClass owner;
+
+        internal ShapefileCursor(ShapefileFeatureClass owner, IEnumerable<IFeature> features) : base(features)
+        {
+            this.owner = owner;
+        }
+
+        public override void DeleteFeature()
+        {
+            owner.Rows.RemoveAll(r => (int)r[0] == current.OID);
+            owner.Save();
+        }
+
+        public override void UpdateFeature(IFeature feature) { feature.Store(); }
+
+        /// <summary>The new feature takes the next FID.</summary>
+        public override object InsertFeature(IFeatureBuffer buffer)
+        {
+            object[] row = ((ShapefileFeature)buffer).Values;
+            row[0] = owner.Rows.Count == 0 ? 0 : owner.Rows.Max(r => (int)r[0]) + 1;
+            owner.Rows.Add(row);
+            return row[0];
+        }
+
+        public override void Flush() { owner.Save(); }
     }
 
     /// <summary>A feature read from a shapefile: its values are a copy until Store puts them back.</summary>
     internal class ShapefileFeature : IFeature, IFeatureBuffer
     {
         private readonly ShapefileFeatureClass owner;
-        private readonly object[] values;
+        internal readonly object[] Values;
 
         internal ShapefileFeature(ShapefileFeatureClass owner, object[] row)
         {
             this.owner = owner;
-            values = (object[])row.Clone();
-            values[1] = ((IClone)row[1]).Clone();
+            Values = (object[])row.Clone();
+            if (row[1] != null)
+                Values[1] = ((IClone)row[1]).Clone();
         }
 
-        public int OID { get { return (int)values[0]; } }
-        public IGeometry Shape { get { return (IGeometry)values[1]; } set { values[1] = value; } }
-        public IGeometry ShapeCopy { get { return (IGeometry)((IClone)values[1]).Clone(); } }
+        public int OID { get { return (int)Values[0]; } }
+        public IGeometry Shape { get { return (IGeometry)Values[1]; } set { Values[1] = value; } }
+        public IGeometry ShapeCopy { get { return (IGeometry)((IClone)Values[1]).Clone(); } }
         public IFields Fields { get { return owner.Fields; } }
-        public object get_Value(int index) { return values[index]; }
+        public object get_Value(int index) { return Values[index]; }
 
         /// <summary>The value is kept as the field's type.</summary>
         public void set_Value(int index, object value)
         {
-            values[index] = ShapefileFeatureClass.ConvertValue(value, owner.Fields.get_Field(index).Type);
+            Values[index] = ShapefileFeatureClass.ConvertValue(value, owner.Fields.get_Field(index).Type);
         }
 
         public void Store()
         {
             int i = owner.Rows.FindIndex(r => (int)r[0] == OID);
-            owner.Rows[i] = (object[])values.Clone();
+            owner.Rows[i] = (object[])Values.Clone();
             owner.Save();
         }
     }

@@ -9,7 +9,7 @@ namespace ESRI.ArcGIS.Geodatabase
 {
     public enum esriFieldType
     {
-        esriFieldTypeInteger = 1, esriFieldTypeDouble = 3, esriFieldTypeString = 4, esriFieldTypeGeometry = 7
+        esriFieldTypeInteger = 1, esriFieldTypeSingle = 2, esriFieldTypeDouble = 3, esriFieldTypeString = 4, esriFieldTypeGeometry = 7
     }
     public enum esriSpatialRelEnum { esriSpatialRelIntersects = 1, esriSpatialRelCrosses = 6 }
     public enum esriFeatureType { esriFTSimple = 1 }
@@ -193,7 +193,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public class FeatureCursorClass : IFeatureCursor, ICursor
     {
         private readonly IEnumerator<IFeature> features;
-        private IFeature current;
+        protected IFeature current;
 
         internal FeatureCursorClass(IEnumerable<IFeature> features)
         {
@@ -206,9 +206,10 @@ namespace ESRI.ArcGIS.Geodatabase
             return current;
         }
 
-        public void DeleteFeature() { throw new NotImplementedException(); }
-        public void UpdateFeature(IFeature feature) { throw new NotImplementedException(); }
-        public object InsertFeature(IFeatureBuffer buffer) { throw new NotImplementedException(); }
-        public void Flush() { throw new NotImplementedException(); }
+        // A search cursor changes nothing; an update or insert cursor of a feature class does.
+        public virtual void DeleteFeature() { throw new NotSupportedException(); }
+        public virtual void UpdateFeature(IFeature feature) { throw new NotSupportedException(); }
+        public virtual object InsertFeature(IFeatureBuffer buffer) { throw new NotSupportedException(); }
+        public virtual void Flush() { throw new NotSupportedException(); }
     }
 }

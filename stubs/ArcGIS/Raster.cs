@@ -1,6 +1,7 @@
 // Stand-in for ArcGIS (ArcObjects raster classes): a raster of one band read from an ESRI ASCII
 // grid file, read and written through pixel blocks.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -128,13 +129,36 @@ namespace ESRI.ArcGIS.Geodatabase
             grid.SpatialReference = PrjSpatialReference.ReadBeside(path);
             return grid;
         }
+
+        /// <summary>Writes the grid as an ESRI ASCII grid, NODATA as -9999, with a .prj beside it when it has one.</summary>
+        internal void WriteAscii(string path)
+        {
+            using (StreamWriter w = new StreamWriter(path))
+            {
+                w.WriteLine(string.Format(CultureInfo.InvariantCulture, "ncols {0}\nnrows {1}\nxllcorner {2}\nyllcorner {3}\ncellsize {4}\nNODATA_value -9999",
+                    Width, Height, XMin, YMin, CellSize));
+                for (int row = 0; row < Height; row++)
+                    w.WriteLine(string.Join(" ", Enumerable.Range(0, Width).Select(col => float.IsNaN(Cells[col, row]) ? "-9999" : Cells[col, row].ToString("R", CultureInfo.InvariantCulture))));
+            }
+            if (SpatialReference is PrjSpatialReference)
+                File.WriteAllText(Path.ChangeExtension(path, ".prj"), ((PrjSpatialReference)SpatialReference).Wkt);
+        }
     }
 
-    /// <summary>One band of a grid: the raster, its band and its raw pixels are all this object.</summary>
+    /// <summary>
+    /// One band of a grid: the raster, its band and its raw pixels are all this object. A raster
+    /// made by an analysis has a temporary dataset.
+    /// </summary>
     internal class GridRaster : IRaster, IRasterProps, IRasterBandCollection, IRasterBand, IRawPixels, IGeoDataset
     {
         internal readonly GridData Grid;
-        internal GridRaster(GridData grid) { Grid = grid; }
+        internal readonly RasterDatasetClass Dataset;
+
+        internal GridRaster(GridData grid, RasterDatasetClass dataset = null)
+        {
+            Grid = grid;
+            Dataset = dataset ?? new TemporaryRasterDataset(grid);
+        }
 
         public IPixelBlock CreatePixelBlock(IPnt size)
         {
@@ -179,12 +203,73 @@ namespace ESRI.ArcGIS.Geodatabase
         public ISpatialReference SpatialReference { get { return Grid.SpatialReference; } }
 
         public IRasterBand Item(int index) { return this; }
-        public IDataset SaveAs(string name, IWorkspace workspace, string format) { throw new NotImplementedException(); }
-        public IRasterDataset RasterDataset { get { throw new NotImplementedException(); } }
+        public IDataset SaveAs(string name, IWorkspace workspace, string format) { return Dataset.Copy(name, workspace); }
+        public IRasterDataset RasterDataset { get { return Dataset; } }
 
-        public void Write(IPnt topLeft, IPixelBlock block) { throw new NotImplementedException(); }
-        public object AcquireCache() { throw new NotImplementedException(); }
-        public void ReturnCache(object cache) { throw new NotImplementedException(); }
+        /// <summary>Puts the block's cells into the grid, and writes a permanent dataset's file.</summary>
+        public void Write(IPnt topLeft, IPixelBlock block)
+        {
+            PixelBlockClass pb = (PixelBlockClass)block;
+            for (int x = 0; x < pb.Width; x++)
+                for (int y = 0; y < pb.Height; y++)
+                    if (x + (int)topLeft.X < Grid.Width && y + (int)topLeft.Y < Grid.Height)
+                        Grid.Cells[x + (int)topLeft.X, y + (int)topLeft.Y] = pb.Data[x, y];
+            Dataset.Save();
+        }
+
+        public object AcquireCache() { return null; }
+        public void ReturnCache(object cache) { }
+    }
+
+    /// <summary>A raster dataset: one ESRI ASCII grid file named as the dataset.</summary>
+    internal class RasterDatasetClass : IRasterDataset, IDataset, IRasterBandCollection, IGeoDatasetSchemaEdit
+    {
+        internal readonly GridData Grid;
+        internal readonly string FilePath;
+
+        internal RasterDatasetClass(GridData grid, string path)
+        {
+            Grid = grid;
+            FilePath = path;
+        }
+
+        public string Name { get { return Path.GetFileName(FilePath); } }
+        public bool CanDelete() { return FilePath != null && File.Exists(FilePath); }
+
+        public void Delete()
+        {
+            File.Delete(FilePath);
+            File.Delete(Path.ChangeExtension(FilePath, ".prj"));
+        }
+
+        internal virtual void Save() { Grid.WriteAscii(FilePath); }
+
+        /// <summary>Writes a copy of the grid into the workspace under the name given.</summary>
+        public IDataset Copy(string copyName, IWorkspace copyWorkspace)
+        {
+            GridData copy = Grid.Like(Grid.PixelType);
+            Array.Copy(Grid.Cells, copy.Cells, Grid.Cells.Length);
+            RasterDatasetClass dataset = new RasterDatasetClass(copy, Path.Combine(((RasterWorkspace)copyWorkspace).Folder, copyName));
+            dataset.Save();
+            return dataset;
+        }
+
+        public IRasterBand Item(int index) { return new GridRaster(Grid, this); }
+        public IDataset SaveAs(string name, IWorkspace workspace, string format) { return Copy(name, workspace); }
+
+        public void AlterSpatialReference(ISpatialReference spatialReference)
+        {
+            Grid.SpatialReference = spatialReference;
+            Save();
+        }
+    }
+
+    /// <summary>The dataset of an analysis result: kept in memory until it is made permanent.</summary>
+    internal class TemporaryRasterDataset : RasterDatasetClass, ITemporaryDataset
+    {
+        internal TemporaryRasterDataset(GridData grid) : base(grid, null) { }
+        internal override void Save() { }
+        public IDataset MakePermanentAs(string name, IWorkspace workspace, string format) { return Copy(name, workspace); }
     }
 
     internal class PixelBlockClass : IPixelBlock3
@@ -209,6 +294,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
 namespace ESRI.ArcGIS.DataSourcesRaster
 {
+    using System.Collections.Generic;
     using ESRI.ArcGIS.Geodatabase;
 
     public interface IRawPixels
@@ -230,6 +316,45 @@ namespace ESRI.ArcGIS.DataSourcesRaster
 
     public class RasterWorkspaceFactoryClass : IWorkspaceFactory
     {
-        public IWorkspace OpenFromFile(string fileName, int hWnd) { throw new NotImplementedException(); }
+        public IWorkspace OpenFromFile(string fileName, int hWnd) { return new RasterWorkspace(fileName); }
+    }
+
+    /// <summary>A folder of raster datasets, each one ESRI ASCII grid file named as the dataset.</summary>
+    internal class RasterWorkspace : IRasterWorkspace2, IWorkspace
+    {
+        internal readonly string Folder;
+        internal RasterWorkspace(string folder) { Folder = folder; }
+
+        /// <summary>A missing dataset throws COMException.</summary>
+        public IRasterDataset OpenRasterDataset(string name)
+        {
+            string path = Path.Combine(Folder, name);
+            return new RasterDatasetClass(GridData.ReadAscii(path), path);
+        }
+
+        /// <summary>A grid of zeros with its lower left corner at the origin, written at once.</summary>
+        public IRasterDataset CreateRasterDataset(string name, string format, IPoint origin, int columnCount, int rowCount,
+            double cellSizeX, double cellSizeY, int numBands, rstPixelType pixelType, ISpatialReference spatialReference, bool permanent)
+        {
+            GridData grid = new GridData { Cells = new float[columnCount, rowCount], XMin = origin.X, YMin = origin.Y, CellSize = cellSizeX, PixelType = pixelType, SpatialReference = spatialReference };
+            RasterDatasetClass dataset = new RasterDatasetClass(grid, Path.Combine(Folder, name));
+            dataset.Save();
+            return dataset;
+        }
+
+        /// <summary>Every ESRI ASCII grid file of the folder.</summary>
+        public IEnumDataset get_Datasets(esriDatasetType datasetType)
+        {
+            return new DatasetEnum(Directory.GetFiles(Folder)
+                .Where(f => File.ReadAllText(f).TrimStart().StartsWith("ncols", StringComparison.OrdinalIgnoreCase))
+                .Select(f => (IDataset)OpenRasterDataset(Path.GetFileName(f))));
+        }
+    }
+
+    internal class DatasetEnum : IEnumDataset
+    {
+        private readonly IEnumerator<IDataset> datasets;
+        internal DatasetEnum(IEnumerable<IDataset> datasets) { this.datasets = datasets.ToList().GetEnumerator(); }
+        public IDataset Next() { return datasets.MoveNext() ? datasets.Current : null; }
     }
 }

@@ -16,25 +16,28 @@ namespace ESRI.ArcGIS.esriSystem
 
     public class UIDClass { public object Value { get; set; } }
 
-    public enum esriExtensionState { esriESEnabled = 1 }
+    public enum esriExtensionState { esriESEnabled = 1, esriESDisabled = 2 }
     public interface IExtension { }
     public interface IExtensionConfig { esriExtensionState State { get; set; } }
     public interface IExtensionManager { IExtension FindExtension(object nameOrID); }
     public interface IExtensionManagerAdmin { void AddExtension(UIDClass extensionCLSID, ref object initializationData); }
 
     /// <summary>
-    /// Stands for ArcGIS's licence server: it always refuses to enable an extension.
+    /// Stands for ArcGIS's licence server: the extensions it holds are never licensed, so enabling
+    /// one always fails with a COMException.
     /// </summary>
     public class ExtensionManagerClass : IExtensionManager, IExtensionManagerAdmin
     {
-        public void AddExtension(UIDClass extensionCLSID, ref object initializationData)
-        {
-            throw new COMException("No licence is available for " + extensionCLSID.Value + ".");
-        }
+        public void AddExtension(UIDClass extensionCLSID, ref object initializationData) { }
+        public IExtension FindExtension(object nameOrID) { return new UnlicensedExtension(); }
+    }
 
-        public IExtension FindExtension(object nameOrID)
+    internal class UnlicensedExtension : IExtension, IExtensionConfig
+    {
+        public esriExtensionState State
         {
-            throw new COMException("No licence is available for " + nameOrID + ".");
+            get { return esriExtensionState.esriESDisabled; }
+            set { throw new COMException("The extension is not licensed."); }
         }
     }
 
