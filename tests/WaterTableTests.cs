@@ -59,9 +59,8 @@ namespace AWAS.Tests
             using (Session s = new Session(folder, "WaterTableGrid", "watertable"))
             {
                 Assert.Equal("No Results", s.Click(25, 75));
-                List<string> red = s.Map.Elements.OfType<LineElementClass>()
-                    .Where(e => ((IRgbColor)e.Symbol.Color).Red == 255 && ((IRgbColor)e.Symbol.Color).Green == 0)
-                    .Select(e => WellTests.Lines(new MapClass { Elements = { e } })[0]).ToList();
+                List<string> red = WellTests.Lines(s.Map.Elements.OfType<LineElementClass>()
+                    .Where(e => ((IRgbColor)e.Symbol.Color).Red == 255 && ((IRgbColor)e.Symbol.Color).Green == 0));
                 Assert.Equal(7, red.Count);
                 Assert.Equal("25 75, 35 65", red[0]);
                 Assert.Equal("85 15, 100 0", red[6]);

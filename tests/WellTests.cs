@@ -15,10 +15,10 @@ namespace AWAS.Tests
     /// <summary>A well clicked on the map, and Calculate for the point layer, on Layers.Scene().</summary>
     public class WellTests
     {
-        /// <summary>Each line drawn, as "x1 y1, x2 y2, ...".</summary>
-        internal static List<string> Lines(MapClass map)
+        /// <summary>Each line element, as "x1 y1, x2 y2, ...".</summary>
+        internal static List<string> Lines(IEnumerable<IElement> elements)
         {
-            return map.Elements.OfType<LineElementClass>().Select(e => (IPointCollection)e.Geometry)
+            return elements.OfType<LineElementClass>().Select(e => (IPointCollection)e.Geometry)
                 .Select(pc => string.Join(", ", Enumerable.Range(0, pc.PointCount).Select(i => Math.Round(pc.get_Point(i).X, 6) + " " + Math.Round(pc.get_Point(i).Y, 6))))
                 .ToList();
         }
@@ -43,8 +43,8 @@ namespace AWAS.Tests
             using (Session s = new Session(Layers.Scene()))
             {
                 Assert.Equal("Mean T: 25 / Harmonic T:19.2\nRiver Distance: 30 m\nBoundary Distance: 60 m", s.Click(50, 40));
-                Assert.Contains("50 40, 50 10", Lines(s.Map));
-                Assert.Contains("50 40, 50 100", Lines(s.Map));
+                Assert.Contains("50 40, 50 10", Lines(s.Map.Elements));
+                Assert.Contains("50 40, 50 100", Lines(s.Map.Elements));
                 Assert.Equal(new[] { "1", "2", "3", "4" }, s.Map.Elements.OfType<TextElementClass>()
                     .Where(e => ((IFormattedTextSymbol)e.Symbol).Background == null).Select(e => e.Text));
                 Assert.Empty(s.Boxes);
@@ -147,7 +147,7 @@ namespace AWAS.Tests
             using (Session s = new Session(folder, "Boundary", "edge"))
             {
                 s.Panel.ProcessPoint_new(50, 40);
-                Assert.Equal(new[] { "50 40, 50 10", "50 40, 50 100" }, Lines(s.Map));
+                Assert.Equal(new[] { "50 40, 50 10", "50 40, 50 100" }, Lines(s.Map.Elements));
             }
         }
     }
