@@ -23,6 +23,7 @@ namespace AWAS.Tests
             Layers.Polygon(folder, "aquifer", 0, 0, 0, 100, 100, 100, 100, 0);
             Layers.Grid(folder, "trans", 0, 0, 50, new float[,] { { 1, 2 }, { 3, 4 } });
             Layers.Grid(folder, "watertable", 0, 0, 50, new float[,] { { 9, 8 }, { 7, 6 } });
+            Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\PELRIMEX\AWAS_ARCGIS", false);
             MxApplicationClass app = Program.Load(folder);
             AWAS_V3 tool = new AWAS_V3();
             tool.OnCreate(app);
@@ -36,6 +37,7 @@ namespace AWAS.Tests
             Assert.Equal(new[] { "<ignore>", "river" }, Items(panel, "cmbTributaries"));
             Assert.Equal(new[] { "<ignore>", "trans", "watertable" }, Items(panel, "cmbTransGrid"));
             Assert.Equal(new[] { "<ignore>", "trans", "watertable" }, Items(panel, "cmbWaterTable"));
+            Assert.Equal("<ignore>", Layers.Find<ComboBox>(panel, "cmbTributaries").Text);
 
             Layers.Find<ComboBox>(panel, "cmbRiver").Text = "river";
             Layers.Find<ComboBox>(panel, "cmbBoundary").Text = "aquifer";

@@ -592,6 +592,8 @@ namespace AWAS
 
             if (cmbBoundary.Items.Count > 0)
                 cmbBoundary.SelectedIndex = 0;
+            if (cmbTributaries.Items.Count > 0)
+                cmbTributaries.SelectedIndex = 0;
             if (cmbWell.Items.Count > 0)
                 cmbWell.SelectedIndex = 0;
             if (cmbWaterTable.Items.Count > 0)
@@ -1093,8 +1095,8 @@ namespace AWAS
                     }
                 }
             }
-            // The boundary distance depends on the river result: any other outcome sets both
-            // distances to -1.
+            // The boundary distance depends on the river result: a trace that did not end on
+            // the river sets both distances to -1.
             if ((dir == 0) && (pBndLayer != null))// not calc until we have river intersection.
             {
                 List<IPoint> pPathB = new List<IPoint>();
