@@ -182,6 +182,9 @@ namespace AWAS.Tests
             Assert.Equal(1, oid);
             Assert.Equal("50 50", Xy(near));
             Assert.Equal(30, dist, 6);
+            // Looking down from (50,70) both lines are ahead: the one at y = 0 comes first but y = 50 is nearer.
+            Assert.True(ArcGIS_utils.NearestFeatureInPlane((IGeoFeatureLayer)lines, Point(50, 70), 80, 2, Line(50, 70, 50, 60), out dist, out near, out oid, ref none, ref none));
+            Assert.Equal("50 50", Xy(near));
 
             // A segment above the line across (0,0) counts whole, one across it by its upper part, one below not at all.
             ILine down = Line(0, 0, 0, -10);
@@ -236,6 +239,8 @@ namespace AWAS.Tests
             Assert.True(ArcGIS_utils.MoveRaster("b.asc", folder, "a.asc"));
             Assert.Equal(new float[,] { { 3, 4 } }, read("a.asc"));
             Assert.False(File.Exists(Path.Combine(folder, "b.asc")));
+            Assert.True(ArcGIS_utils.MoveRaster("a.asc", folder, "f.asc"));
+            Assert.Equal(new float[,] { { 3, 4 } }, read("f.asc"));
 
             RasterSettingsClass.HostExtent = new EnvelopeClass { XMin = 0, YMin = 0, XMax = 20, YMax = 10 };
             RasterSettingsClass.HostCellSize = 10;
@@ -247,6 +252,9 @@ namespace AWAS.Tests
             Assert.Equal(File.ReadAllText(Path.Combine(folder, "wells.prj")), File.ReadAllText(Path.Combine(folder, "d.prj")));
             ArcGIS_utils.SaveRasterAs(saved, folder, "e.asc", "GRID");
             Assert.Equal(new float[,] { { 6, 6 } }, read("e.asc"));
+            List<string> boxes = Layers.Boxes(() => saved = ArcGIS_utils.MakeRasterPermanent(ArcGIS_utils.CreateConstantRaster(6), Path.Combine(folder, "none"), "x.asc"));
+            Assert.Null(saved);
+            Assert.Contains("Failed to save x.asc", boxes.Single());
 
             RasterSettingsClass.HostOutWorkspace = folder;
             ArcGIS_utils.DeleteRasterTempDir();
@@ -310,6 +318,7 @@ namespace AWAS.Tests
 
             ArcGIS_utils.DeleteAllFeatures(layer);
             Assert.Empty(Layers.Read(folder, "pts"));
+            Assert.Equal(0, ArcGIS_utils.GetMaxDiffFromLayer(layer, "High", "L", out prev, out latest));
             Assert.True(ArcGIS_utils.DeleteLayer(doc, folder, "pts"));
             Assert.False(File.Exists(Path.Combine(folder, "pts.shp")));
         }
@@ -348,6 +357,7 @@ namespace AWAS.Tests
             Assert.False(ArcGIS_utils.CheckDirectoryExists(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())));
             Assert.Equal(0.0002471F, ArcGIS_utils.GetAcresConversion(esriUnits.esriMeters));
             Assert.Equal(2.2956e-05F, ArcGIS_utils.GetAcresConversion(esriUnits.esriFeet));
+            Assert.Equal(847.548, ArcGIS_utils.GetAcresConversion(esriUnits.esriNauticalMiles), 2);
         }
 
         // The rules that callers lean on.

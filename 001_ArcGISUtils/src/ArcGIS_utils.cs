@@ -149,7 +149,12 @@ namespace ArcGIS_Utils
             IElement pPolygonElement = new PolygonElementClass();
             IFillShapeElement pPolygonEle = pPolygonElement as IFillShapeElement;
             pPolygonElement.Geometry = pPoly;
-            pPolygonEle.Symbol.Outline.Color = BuildRGB(red, green, blue);
+            // The symbol and its outline are copies: the coloured outline and symbol are set back.
+            IFillSymbol pFillSymbol = pPolygonEle.Symbol;
+            ILineSymbol pOutline = pFillSymbol.Outline;
+            pOutline.Color = BuildRGB(red, green, blue);
+            pFillSymbol.Outline = pOutline;
+            pPolygonEle.Symbol = pFillSymbol;
             IElementProperties pElementProps = pPolygonEle as IElementProperties;
             // The fixed name lets DeleteGraphicsByName remove these graphics together.
             pElementProps.Name = "Graphic";
@@ -440,12 +445,16 @@ namespace ArcGIS_Utils
             IRasterWorkspace pWorkspace = workspaceFactory.OpenFromFile(outputDir, 0) as IRasterWorkspace;
             
             // delete newname if it exists
-            IRasterDataset pExistingRasDataset = pWorkspace.OpenRasterDataset(newname);
-            if ( pExistingRasDataset == null ) {
-                MessageBox.Show("OpenRasterDataset failed");
-            } else {
-                (pExistingRasDataset as IDataset).Delete();
+            try {
+                IRasterDataset pExistingRasDataset = pWorkspace.OpenRasterDataset(newname);
+                if ( pExistingRasDataset == null ) {
+                    MessageBox.Show("OpenRasterDataset failed");
+                } else {
+                    (pExistingRasDataset as IDataset).Delete();
+                }
             }
+            // OpenRasterDataset throws when newname does not exist: there is nothing to delete.
+            catch(System.Runtime.InteropServices.COMException) { }
 
             IRasterDataset pOriginalDataset = pWorkspace.OpenRasterDataset(oldname);
 
@@ -552,6 +561,7 @@ namespace ArcGIS_Utils
             }
             catch(System.Runtime.InteropServices.COMException ce) { 
                 MessageBox.Show("Failed to save " + newname + ": " + ce.Message); 
+                return null;
             }
             IRasterDataset pNewRasdatasetNew = pNewRasdataset as IRasterDataset;
             // The spatial reference is only altered when one is passed, and it is applied after
@@ -581,6 +591,7 @@ namespace ArcGIS_Utils
                 IRasterBandCollection pBands = (IRasterBandCollection) pRaster;
                 IRasterBand pBand = pBands.Item(0);
                 IRasterDataset pBandRasDataset = pBand.RasterDataset;
+                name = (pBandRasDataset as IDataset).Name;
             }
             pRLayer.Name = name;
             IMap pMap = (pDoc as IMxDocument).FocusMap;
@@ -705,7 +716,7 @@ namespace ArcGIS_Utils
                 case esriUnits.esriInches:
                     return 1.59e-07F;
                 case esriUnits.esriPoints:
-                    return 2.2083e-9F;
+                    return 3.0671e-11F;
                 case esriUnits.esriFeet:
                     return 2.2956e-05F;
                 case esriUnits.esriYards:
@@ -713,7 +724,7 @@ namespace ArcGIS_Utils
                 case esriUnits.esriMiles:
                     return 640F;
                 case esriUnits.esriNauticalMiles:
-                    return 483.2766F;
+                    return 847.548F;
                 case esriUnits.esriMillimeters:
                     return 2.471E-10F;
                 case esriUnits.esriCentimeters:
@@ -821,6 +832,7 @@ namespace ArcGIS_Utils
                 // if it's a polygon, the normal line won't intersect the boundary
                 if ( pFLayer.FeatureClass.ShapeType == esriGeometryType.esriGeometryPolygon ) {
                     pCurv = pTop.Boundary as IPolycurve;
+                    pTop = pCurv as ITopologicalOperator;
                 }
 
                 IPointCollection pIntersectionPoints = null;
@@ -1104,7 +1116,7 @@ namespace ArcGIS_Utils
                 dist = tol;
 
                 // now check each feature found within the envelope 
-                while ( pFeat != null && !rightSide )
+                while ( pFeat != null )
                 {
                     if(featList != null) {
                         // eliminate features that were already found
@@ -1140,7 +1152,7 @@ namespace ArcGIS_Utils
                     }
                     pFeat = pFeatCur.NextFeature();
                 }
-            } while(tol < 100000 && (pNearestFeatureOID < 0 || (nfeat != null || !rightSide)));
+            } while(tol < 100000 && pNearestFeatureOID < 0);
             // Reaching the 100000 limit reports failure even if a feature was accepted on the last
             // pass.
             if(tol >= 100000 || pNearPoint.IsEmpty) 
@@ -1575,8 +1587,8 @@ namespace ArcGIS_Utils
             IFeatureCursor pFC = pFL.Search(null, false);
             IFeature pFeat = pFC.NextFeature();
 
-            int field1 = pFeat.Fields.FindField(f1);
-            int field2 = pFeat.Fields.FindField(f2);
+            int field1 = pFL.FeatureClass.FindField(f1);
+            int field2 = pFL.FeatureClass.FindField(f2);
 
             while(pFeat != null)
             {
@@ -1644,8 +1656,8 @@ namespace ArcGIS_Utils
 
             pIQ2.IntersectedFeatures(pLine, out pIDArray); //Perform the intersect and return the features
 
-            // This reports true whenever the query returned an ID array.
-            return (pIDArray != null);
+            // The ID array is empty when the line meets no feature.
+            return (pIDArray != null && ((Array) pIDArray).Length > 0);
         }
 
         /// <summary>

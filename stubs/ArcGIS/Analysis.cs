@@ -254,12 +254,11 @@ namespace ESRI.ArcGIS.Geodatabase
                 features.Add(f);
         }
 
-        /// <summary>An array of the ids, or none when the geometry meets no feature.</summary>
+        /// <summary>An array of the ids, empty when the geometry meets no feature.</summary>
         public void IntersectedFeatures(IGeometry geometry, out object featureIDs)
         {
-            int[] ids = features.Where(f => ((GeometryBase)f.Shape).ToNts().Intersects(((GeometryBase)geometry).ToNts()))
+            featureIDs = features.Where(f => ((GeometryBase)f.Shape).ToNts().Intersects(((GeometryBase)geometry).ToNts()))
                 .Select(f => f.OID).ToArray();
-            featureIDs = ids.Length > 0 ? ids : null;
         }
     }
 }

@@ -269,7 +269,12 @@ namespace ESRI.ArcGIS.Geodatabase
     {
         internal TemporaryRasterDataset(GridData grid) : base(grid, null) { }
         internal override void Save() { }
-        public IDataset MakePermanentAs(string name, IWorkspace workspace, string format) { return Copy(name, workspace); }
+        /// <summary>A name that can't be written throws COMException.</summary>
+        public IDataset MakePermanentAs(string name, IWorkspace workspace, string format)
+        {
+            try { return Copy(name, workspace); }
+            catch (IOException e) { throw new COMException(e.Message); }
+        }
     }
 
     internal class PixelBlockClass : IPixelBlock3
