@@ -38,6 +38,8 @@ namespace AWAS.Tests
             Assert.Equal(new[] { "<ignore>", "trans", "watertable" }, Items(panel, "cmbTransGrid"));
             Assert.Equal(new[] { "<ignore>", "trans", "watertable" }, Items(panel, "cmbWaterTable"));
             Assert.Equal("<ignore>", Layers.Find<ComboBox>(panel, "cmbTributaries").Text);
+            Assert.True(Layers.Find<CheckBox>(panel, "chkArithmeticMean").Checked);
+            Assert.True(Layers.Find<RadioButton>(panel, "rbTransUseZero").Checked);
 
             Layers.Find<ComboBox>(panel, "cmbRiver").Text = "river";
             Layers.Find<ComboBox>(panel, "cmbBoundary").Text = "aquifer";

@@ -19,6 +19,10 @@ namespace AWAS.Tests
             Layers.Lines(folder, "river", new double[] { 0, 10, 100, 10 }, new double[] { 10, 20, 10, 30 });
             using (Session s = new Session(folder, "TransGrid", "<ignore>"))
                 Assert.Equal("Mean T: 0 / Harmonic T:0\nRiver Distance: 15 m\nBoundary Distance: 75 m", s.Click(30, 25));
+            // Of two boundary lines straight on, at y = 80 and y = 100, the nearer counts.
+            Layers.Lines(folder, "edges", new double[] { 0, 80, 100, 80 }, new double[] { 0, 100, 100, 100 });
+            using (Session s = new Session(folder, "TransGrid", "<ignore>", "Boundary", "edges"))
+                Assert.EndsWith("Boundary Distance: 55 m", s.Click(30, 25));
             using (Session s = new Session(folder, "TransGrid", "<ignore>", "UseShortestDist", "1", "CheckRiverBetweenBoundary", "0"))
                 Assert.EndsWith("Boundary Distance: 30 m", s.Click(30, 25));
             using (Session s = new Session(folder, "TransGrid", "<ignore>", "UseShortestDist", "1", "CheckRiverBetweenBoundary", "1"))
@@ -29,8 +33,13 @@ namespace AWAS.Tests
         }
 
         [Fact]
-        public void ARiverLineThatCrossesTheBoundaryGivesNoResult()
+        public void NoRiverOrARiverLineThatCrossesTheBoundaryGivesNoResult()
         {
+            using (Session s = new Session(Layers.Scene(), "River", ""))
+            {
+                Assert.Equal("No Results", s.Click(50, 40));
+                Assert.Empty(s.Boxes);
+            }
             string folder = Layers.Scene();
             Layers.Lines(folder, "river", new double[] { 0, -10, 100, -10 });
             using (Session s = new Session(folder))

@@ -49,6 +49,13 @@ namespace AWAS.Tests
                 s.Find<ComboBox>("cmbWaterTable").Text = "wt2";
                 Assert.Contains("River Distance: 65 m", s.Click(25, 75));
             }
+            using (Session s = new Session(Scene(), "WaterTableGrid", "watertable", "TransGrid", "<ignore>"))
+                Assert.Equal("Mean T: 0 / Harmonic T:0\nRiver Distance: 91.9 m\nBoundary Distance: 35.4 m", s.Click(25, 75));
+            // Up from (25,75) on "wt2" the trace stops at (25,85), and no boundary lies ahead of it.
+            string folder = Scene();
+            Layers.Lines(folder, "low", new double[] { 60, 20, 60, 30 });
+            using (Session s = new Session(folder, "WaterTableGrid", "wt2", "Boundary", "low"))
+                Assert.EndsWith("River Distance: 65 m\nBoundary Distance: -1 m", s.Click(25, 75));
         }
 
         [Fact]

@@ -73,6 +73,11 @@ namespace AWAS.Tests
         public void CalculateWritesTheFieldsOfEveryPointIntoTheShapefile()
         {
             string folder = Layers.Scene();
+            using (Session s = new Session(folder, "PointTheme", "<ignore>"))
+            {
+                s.Calculate();
+                Assert.Empty(s.Boxes);
+            }
             using (Session s = new Session(folder))
             {
                 s.Calculate();
@@ -137,6 +142,10 @@ namespace AWAS.Tests
                 Assert.StartsWith("Mean T: 15 / Harmonic T:13.3\n", s.Click(50, 40));
                 Assert.Equal(new[] { "Illegal Transmissivity Value: Illegal transmissivity value for zero value, defaulting to 0." }, s.Boxes.Distinct());
             }
+            // Saved with the replacement chosen, the panel opens with it and its value 0.0001:
+            // (20 + 10 + 2 * 0.0001) / 4 = 7.5.
+            using (Session s = new Session(folder, "TransmissivityKeepZeroVals", "0"))
+                Assert.StartsWith("Mean T: 7.5 /", s.Click(50, 40));
         }
 
         [Fact]

@@ -109,15 +109,14 @@ namespace AWAS
 			
 			try
 			{
-				// If the panel cannot be built, m_pCP keeps its previous value, or null on the
-				// first click, and Show is still called.
+				// If the panel cannot be built, the message is shown and no panel opens.
 				m_pCP=new CP(m_app);
+				m_pCP.Show();
 			}
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message);
 			}
-			m_pCP.Show();
 
 		}
 		/// <summary>

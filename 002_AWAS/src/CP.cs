@@ -490,9 +490,9 @@ namespace AWAS
             set
             {
                 m_appl = value;
-                // Setting Appl also sets Map from the active view, so the view must be a map when
-                // the form is created.
-                this.Map = (m_appl.Document as IMxDocument).ActiveView as IMap;
+                // Setting Appl also sets Map to the document's focus map, which the layout view
+                // shows as well.
+                this.Map = (m_appl.Document as IMxDocument).FocusMap;
             }
         }
         public IMap Map
@@ -1137,7 +1137,7 @@ namespace AWAS
                     ret[1] = d;
                     // If the trace stopped before reaching the boundary, the gap is closed by a
                     // straight boundary search from the last traced point and added to the traced
-                    // length.
+                    // length; when that search finds no boundary, the distance is -1.
                     if ((boundaryPoint == null) && (pBndLayer != null) && (pPathB.Count > 0))
                     {
                         // extend line out to point of intersection on boundary
@@ -1148,12 +1148,17 @@ namespace AWAS
                         lineP4.AddPoint(pPath[pPath.Count-1], ref missing, ref missing);
 
                         double dToBoundary = CalcBoundaryDist(line,pBndLayer,pRivLayer,out pBndLine,false);
-                        ArcGIS_utils.PlaceGraphicPolyLine(m_appl.Document as IMxDocument, pBndLine, 0, 255, 255);
+                        if (pBndLine == null)
+                            ret[1] = -1;
+                        else
+                        {
+                            ArcGIS_utils.PlaceGraphicPolyLine(m_appl.Document as IMxDocument, pBndLine, 0, 255, 255);
 
-                        IPoint pTmpPoint = new PointClass();
-                        pBndLine.QueryToPoint(pTmpPoint);
-                        pPathB.Add(pTmpPoint);
-                        ret[1] += dToBoundary;
+                            IPoint pTmpPoint = new PointClass();
+                            pBndLine.QueryToPoint(pTmpPoint);
+                            pPathB.Add(pTmpPoint);
+                            ret[1] += dToBoundary;
+                        }
                     }
                     else if ((pPathB.Count <= 2) && (pBndLayer != null))
                     {
@@ -1261,15 +1266,15 @@ namespace AWAS
                 pTopo.IsKnownSimple = false;
                 pTopo.Simplify();
                 // Unless shortest distance is chosen, the boundary distance is measured straight
-                // on, directly away from the river. Among the crossing points of one feature, the
-                // one nearest the well is kept, but each feature overwrites the result of the
-                // previous one rather than being compared with it.
+                // on, directly away from the river. Among the crossing points of all features, the
+                // one nearest the well is kept.
                 if (!chkUseShortestDist.Checked)
                 {
                     if (pTopo.IsSimple)
                     {
                         IPointCollection pIntersect = pTopo.Intersect(lineFromPtB, esriGeometryDimension.esriGeometry0Dimension) as IPointCollection;
-                        if ((pIntersect != null) && (pIntersect.PointCount > 0))
+                        if ((pIntersect != null) && (pIntersect.PointCount > 0)
+                            && ((pIntersect as IProximityOperator).ReturnDistance(pRivLine.FromPoint) < minDist))
                         {
 
                             // Calculate the distance from the intersection point to the fromPoint of the river line.
@@ -1422,6 +1427,9 @@ namespace AWAS
                 IPoint pStart = pTransLine.FromPoint;
    
                 IRasterLayer pTransGridRL = ArcGIS_utils.GetRasterLayerFromTOC(Map, cmbTransGrid.Text);
+                // With no transmissivity grid chosen there is nothing to sample.
+                if (pTransGridRL == null)
+                    return false;
                 IRaster pTransGrid = pTransGridRL.Raster;
                 IRasterProps pTransProps = pTransGrid as IRasterProps;
                 IEnvelope pEnv = pTransProps.Extent;
@@ -1497,10 +1505,8 @@ namespace AWAS
                                 transList.Add(tmpVal2);
 
                             }
-                            // The colour fraction for the label text is clamped by the cast only
-                            // in the sense of truncation; tmpDist is in map units, so the point
-                            // colour value can go well past 255 on long lines.
-                            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, qtPoint, (int)(((double)tmpDist) * 255), 255, 0, 100, "Graphic");
+                            // The point and label colours follow the fraction of the line sampled so far.
+                            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, qtPoint, (int)(((double)tmpDist / pTransLine.Length) * 255), 255, 0, 100, "Graphic");
                             ArcGIS_utils.PlaceGraphicText(m_appl.Document as IMxDocument, qtPoint, transList.Count.ToString(), (int)(((double)tmpDist / pTransLine.Length) * 255), 0, 0);
                         }
                     }
@@ -1588,6 +1594,8 @@ namespace AWAS
 
             AddWellFields(pFLWell);
         }
+        else
+            return;
         // Feet or unknown map units turn metres into feet on output; metric maps keep a factor of
         // 1, so a distance of 304.8 is written as 1000 in feet mode. This value is never reset, so
         // it stays in effect for later runs in the same dialog.
@@ -1643,7 +1651,8 @@ namespace AWAS
             }
             int tmpFieldPos;
             tmpFieldPos = pFeat.Fields.FindField(rdist_name);// calc field
-            pFeat.set_Value(tmpFieldPos, (double)results["rdist"] * UnitConv);
+            // A negative river distance is the failure marker -1 and is stored unconverted.
+            pFeat.set_Value(tmpFieldPos, (double)results["rdist"] < 0 ? -1 : (double)results["rdist"] * UnitConv);
             tmpFieldPos = pFeat.Fields.FindField(bdist_name);
             // A zero or negative boundary distance is stored as -1 in both the boundary field and
             // totdist, rather than being converted.
@@ -1869,13 +1878,13 @@ namespace AWAS
         {
             // Decisions are made on the displayed text, so a layer that is itself named "<ignore>"
             // cannot be chosen.
-            return cmb.Text != "<ignore>";
+            return cmb.Text != "<ignore>" && cmb.Text != "";
         }
         public void SaveState()
         {
             RegistryKey key;
             // CreateSubKey opens the key if it already exists and creates it otherwise, so saving
-            // and loading both work on first use.
+            // works on first use.
             key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\PELRIMEX\\AWAS_ARCGIS");
             if (key != null)
             {
@@ -1891,12 +1900,14 @@ namespace AWAS
                 key.SetValue("ArithmeticMean", (chkArithmeticMean.Checked ? "1" : "0"));
                 key.SetValue("HarmonicMean", (chkHarmonicMean.Checked ? "1" : "0"));
                 key.SetValue("TransmissivityKeepZeroVals", (rbTransUseZero.Checked ? "1" : "0"));
+                key.Close();
             }
         }
         public void LoadState()
         {
             RegistryKey key;
-            key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\PELRIMEX\\AWAS_ARCGIS");
+            // With nothing saved yet there is no key, and the panel keeps its defaults.
+            key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\PELRIMEX\\AWAS_ARCGIS");
             if (key != null)
             {
                 int idx;
@@ -1935,9 +1946,11 @@ namespace AWAS
                 chkDeleteGraphics.Checked = (Convert.ToString(key.GetValue("DeleteOldGraphics")) == "1" ? true : false);
                 chkArithmeticMean.Checked = (Convert.ToString(key.GetValue("ArithmeticMean")) == "1" ? true : false);
                 chkHarmonicMean.Checked = (Convert.ToString(key.GetValue("HarmonicMean")) == "1" ? true : false);
-                // Any value other than "1", including one that was never saved, unchecks the radio
-                // button, but the other button is not checked in its place.
+                // Any value other than "1", including one that was never saved, checks the
+                // substitute-value button in its place.
                 rbTransUseZero.Checked = (Convert.ToString(key.GetValue("TransmissivityKeepZeroVals")) == "1" ? true : false);
+                rbTransSubValue.Checked = !rbTransUseZero.Checked;
+                key.Close();
             }
             SetUI();
         }
