@@ -687,7 +687,7 @@ namespace AWAS
                     ILayer pTribLayer = ArcGIS_utils.GetLayer(Map, cmbTributaries.Text);
                 }
 
-                double angleFromTrib =0;
+                double tribTrans =0;
                 // TRIBS
                 if (HasValue(cmbTributaries))
                 {
@@ -743,11 +743,11 @@ namespace AWAS
                             // The tributary samples begin at the well's projection point, and the
                             // first one is skipped because the well-to-tributary line already ends
                             // there.
-                            CalcTrans(pTribCurve as ICurve, distAlong, true, out angleFromTrib, out tmpTransList);
+                            CalcTrans(pTribCurve as ICurve, distAlong, true, out tribTrans, out tmpTransList);
                             transList.AddRange(tmpTransList);
                             if (!HasValue(cmbWaterTable))
                             {
-                                CalcTrans(pLastLine as ICurve, 0, true, out angleFromTrib, out tmpTransList);
+                                CalcTrans(pLastLine as ICurve, 0, true, out tribTrans, out tmpTransList);
                                 transList.AddRange(tmpTransList);
                             }
                         }
@@ -1048,17 +1048,17 @@ namespace AWAS
             IPoint pTo;
             double d;
             IPoint boundaryPoint = null;
-            int dir;
+            int whichLayer;
 
             // The first trace runs down the water-table slope from the well until it reaches one
-            // of the layers in BoundaryLayers, with the river first in the list. dir == 0 is taken
-            // to mean the trace ended on the river.
-            hydroUtils.FollowAspect(pStart, true, -1, out pPath, out boundaryPoint, out dir);
+            // of the layers in BoundaryLayers, with the river first in the list. whichLayer == 0 is
+            // taken to mean the trace ended on the river.
+            hydroUtils.FollowAspect(pStart, true, -1, out pPath, out boundaryPoint, out whichLayer);
             if (boundaryPoint != null)
             {
                 // A trace that ended somewhere other than the river is only drawn in red; ret[0]
                 // stays -1 and the boundary branch below is skipped.
-                if (dir != 0)
+                if (whichLayer != 0)
                 {
                     if (pPath.Count > 0)
                     {
@@ -1097,7 +1097,7 @@ namespace AWAS
             }
             // The boundary distance depends on the river result: a trace that did not end on
             // the river sets both distances to -1.
-            if ((dir == 0) && (pBndLayer != null))// not calc until we have river intersection.
+            if ((whichLayer == 0) && (pBndLayer != null))// not calc until we have river intersection.
             {
                 List<IPoint> pPathB = new List<IPoint>();
                 if (!chkUseShortestDist.Checked)
@@ -1121,7 +1121,7 @@ namespace AWAS
                     }
                     // The second trace runs up-slope, away from the river, and its length is the
                     // boundary distance.
-                    hydroUtils.FollowAspect(pStart, false, firstFlowDir, out pPathB, out boundaryPoint, out dir);
+                    hydroUtils.FollowAspect(pStart, false, firstFlowDir, out pPathB, out boundaryPoint, out whichLayer);
                     pFrom = pPathB[0];
                     d = 0;
                     for (int i = 1; i < pPathB.Count; i++)
@@ -1188,7 +1188,7 @@ namespace AWAS
                     }
                 }
             }
-            else if (dir != 0)
+            else if (whichLayer != 0)
             {
                 ret[0] = -1;
                 // -1 in both entries tells callers that no water-table result exists for this
@@ -1354,13 +1354,13 @@ namespace AWAS
                     pTopo = tmpLine as ITopologicalOperator2;
                     pTopo.IsKnownSimple = false;
                     pTopo.Simplify();
-                    IPointCollection ruleOut = (IPointCollection)tmpLine;
-                    for (int j = 0; j < ruleOut.PointCount - 1; j++)
+                    IPointCollection pBndPoints = (IPointCollection)tmpLine;
+                    for (int j = 0; j < pBndPoints.PointCount - 1; j++)
                     {
                         IPointCollection tmpLinePC = new PolylineClass();
-                        tmpLinePC.AddPoint(ruleOut.get_Point(j), ref ioMissing, ref ioMissing);
+                        tmpLinePC.AddPoint(pBndPoints.get_Point(j), ref ioMissing, ref ioMissing);
                         tmpPoint = lineFromPtA.FromPoint;
-                        tmpLinePC.AddPoint(ruleOut.get_Point(j + 1), ref ioMissing, ref ioMissing);
+                        tmpLinePC.AddPoint(pBndPoints.get_Point(j + 1), ref ioMissing, ref ioMissing);
 
                         ILine lineFromPtClosest = new LineClass();
                         lineFromPtClosest.PutCoords(pRivLine.FromPoint, pRivLine.ToPoint);
@@ -1533,9 +1533,9 @@ namespace AWAS
 
         // A failed parse also leaves subVal at 0, so with an unparsable substitute value, zero and
         // negative samples are dropped exactly as if "disregard" had been chosen.
-        bool cont = (rbTransSubValue.Checked && !(double.TryParse(txtTransSubVal.Text, out subVal)));
+        bool illegalSubVal = (rbTransSubValue.Checked && !(double.TryParse(txtTransSubVal.Text, out subVal)));
 
-        if (cont)
+        if (illegalSubVal)
         {
             MessageBox.Show("Illegal transmissivity value for zero value, defaulting to " + subVal + ".", "Illegal Transmissivity Value", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }

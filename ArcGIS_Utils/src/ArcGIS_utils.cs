@@ -358,7 +358,7 @@ namespace ArcGIS_Utils
         }
         // reads the raster value at the given map location
         public static double GetGridVal(IRaster pRaster, IPoint pLoc) {
-            double nodata_val = (double) -1;
+            double gridVal = (double) -1;
             IRasterBandCollection pBands = (IRasterBandCollection) pRaster;
             IRasterBand pBand = pBands.Item(0);
             IRawPixels pRawPixels = (IRawPixels) pBand;
@@ -384,8 +384,8 @@ namespace ArcGIS_Utils
             pPBlock = pRaster.CreatePixelBlock(pCellSize);
             pRaster.Read(pBlockOrigin, pPBlock);
             object o = pPBlock.GetVal(0, 0, 0);
-            nodata_val = Convert.ToSingle(o);
-            return nodata_val;
+            gridVal = Convert.ToSingle(o);
+            return gridVal;
         }
 
         /// <summary>
@@ -645,8 +645,8 @@ namespace ArcGIS_Utils
             IPixelBlock3 pPB = null;
             IPnt tl = null;
             IPnt br = null;
-            IRasterBandCollection pRBol = (IRasterBandCollection) pRasDataset;
-            pRawPixels = (IRawPixels) pRBol.Item(0);
+            IRasterBandCollection pBands = (IRasterBandCollection) pRasDataset;
+            pRawPixels = (IRawPixels) pBands.Item(0);
             IRasterProps pProps = (IRasterProps) pRawPixels;
             tl = new PntClass();
             tl.SetCoords(0,0);
@@ -786,11 +786,11 @@ namespace ArcGIS_Utils
         public static void DeleteRasterTempDir() {
             IRasterAnalysisEnvironment pRasterEnv = new RasterSettingsClass();
             IEnumDataset pTrash = pRasterEnv.OutWorkspace.get_Datasets(esriDatasetType.esriDTAny);
-            IDataset pj2 = pTrash.Next();
-            while(pj2 != null) {
-                if(pj2.CanDelete())
-                    pj2.Delete();
-                pj2 = pTrash.Next();
+            IDataset pDataset = pTrash.Next();
+            while(pDataset != null) {
+                if(pDataset.CanDelete())
+                    pDataset.Delete();
+                pDataset = pTrash.Next();
             }
         }
 
