@@ -701,7 +701,7 @@ namespace AWAS
                     if (pTribCurve != null)
                     {
                         IPoint tmpPoint = new PointClass();
-                        double tmpDist = (double)-1;
+                        double tmpDist = -1;
                         bool tmpBool = false;
                         // distAlong is measured again on the curve after it may have been
                         // reversed, so Length - distAlong is always the remaining length down to
@@ -732,22 +732,22 @@ namespace AWAS
                             intersectDists = CalcDistWT(pTribCurve.ToPoint.X, pTribCurve.ToPoint.Y, pRiverLayer as IFeatureLayer, null, pWTLayer as IRasterLayer, out pLastLine);
                             // Along the water-table route, the transmissivity of the last stretch
                             // is sampled here, once, whether or not a grid is chosen.
-                            CalcTrans(pLastLine as ICurve, (double)0, false, out trans, out tmpTransList);
+                            CalcTrans(pLastLine, 0, false, out trans, out tmpTransList);
                             transList.AddRange(tmpTransList);
                             rdist += intersectDists[0];
                         }
                         if (HasValue(cmbTransGrid)&&cmbTransGrid.Text != "")
                         {
-                            CalcTrans(pRiverLine as ICurve, 0, false, out trans, out tmpTransList);
+                            CalcTrans(pRiverLine, 0, false, out trans, out tmpTransList);
                             transList.AddRange(tmpTransList);
                             // The tributary samples begin at the well's projection point, and the
                             // first one is skipped because the well-to-tributary line already ends
                             // there.
-                            CalcTrans(pTribCurve as ICurve, distAlong, true, out tribTrans, out tmpTransList);
+                            CalcTrans(pTribCurve, distAlong, true, out tribTrans, out tmpTransList);
                             transList.AddRange(tmpTransList);
                             if (!HasValue(cmbWaterTable))
                             {
-                                CalcTrans(pLastLine as ICurve, 0, true, out tribTrans, out tmpTransList);
+                                CalcTrans(pLastLine, 0, true, out tribTrans, out tmpTransList);
                                 transList.AddRange(tmpTransList);
                             }
                         }
@@ -785,7 +785,7 @@ namespace AWAS
                     {
                         pWTLayer = ArcGIS_utils.GetLayer(Map, cmbWaterTable.Text);
                         intersectDists = CalcDistWT(x, y, pRiverLayer as IFeatureLayer, pBndLayer as IFeatureLayer, pWTLayer as IRasterLayer, out pRiverLine);
-                        CalcTrans(pRiverLine, (double)0, false, out trans, out tmpTransList);
+                        CalcTrans(pRiverLine, 0, false, out trans, out tmpTransList);
                         transList = tmpTransList;
                         rdist = intersectDists[0];
                         bdist = intersectDists[1];
@@ -894,8 +894,8 @@ namespace AWAS
                 IGeometry tmpGeom = pFeat.Shape;
                 tmpPoint = new PointClass();
                 ICurve tmpCurve = pFeat.Shape as ICurve;
-                double tmpAlong = (double)0;
-                double tmpDistFrom = (double)0;
+                double tmpAlong = 0;
+                double tmpDistFrom = 0;
                 bool tmpRT = false;
 
                 // The projection onto each tributary is allowed only when the straight line from
@@ -905,7 +905,7 @@ namespace AWAS
                 IPoint pIntPoint = null;
                 if (pRivLayer != null)
                 {
-                    pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pPt, tmpPoint, pRivLayer, (double)0, true);
+                    pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pPt, tmpPoint, pRivLayer, 0, true);
                 }
                 if ((pIntPoint == null) && pBndLayer != null)
                 {
@@ -933,7 +933,7 @@ namespace AWAS
                 ret = minDist;
                 ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, pClosestPointToWP, 255, 255, 0);
                 IPolyline tmpClosestTrib = (IPolyline)closestFeat.ShapeCopy;
-                pTribCurve = tmpClosestTrib as ICurve;
+                pTribCurve = tmpClosestTrib;
 
                 pTribPoint = pClosestPointToWP;
 
@@ -971,8 +971,8 @@ namespace AWAS
             IFeature pFeat = pCursor.NextFeature();
             while (pFeat != null)
             {
-                double tmpAlong = (double)-1;
-                double tmpDistFrom = (double)-1;
+                double tmpAlong = -1;
+                double tmpDistFrom = -1;
                 bool tmpRT = false;
 
                 ICurve rivPolyline = pFeat.Shape as ICurve;
@@ -1081,7 +1081,7 @@ namespace AWAS
                     if (pPath.Count <= 2)
                     {
                         // Use the direct line, it's the same.
-                        ret[0] = CalcRiverDist((double)pStart.X, (double)pStart.Y, pRivLayer, pBndLayer, out pRiverLine);
+                        ret[0] = CalcRiverDist(pStart.X, pStart.Y, pRivLayer, pBndLayer, out pRiverLine);
                     }
                     else
                     {
@@ -1305,7 +1305,7 @@ namespace AWAS
                         IPoint pIntPoint = null;
                         if (chkRiverBetweenBoundary.Checked)
                         {
-                            pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pRivLine.FromPoint, onPt, pRiverLayer, (double)0, true);
+                            pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pRivLine.FromPoint, onPt, pRiverLayer, 0, true);
                         }
                         if (pIntPoint == null)
                         {
@@ -1317,7 +1317,7 @@ namespace AWAS
                                 ILine tmpLine2 = new LineClass();
                                 tmpLine2.FromPoint = pRivLine.FromPoint;
                                 tmpLine2.ToPoint = onPt;
-                                ArcGIS_utils.PlaceGraphicLine((m_appl as IApplication).Document as IMxDocument, tmpLine2, (byte)255, (byte)0, (byte)0);
+                                ArcGIS_utils.PlaceGraphicLine(m_appl.Document as IMxDocument, tmpLine2, 255, 0, 0);
                                 ArcGIS_utils.IsInSameHalfPlane(pRivLine, onPt);
                             }
                             
@@ -1372,7 +1372,7 @@ namespace AWAS
                                 IPoint pIntPoint = null;
                                 if (chkRiverBetweenBoundary.Checked)
                                 {
-                                    pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pRivLine.FromPoint, pClosestPoint, pRiverLayer, (double)0, true);
+                                    pIntPoint = ArcGIS_utils.HasIntersection(m_appl.Document as IMxDocument, pRivLine.FromPoint, pClosestPoint, pRiverLayer, 0, true);
                                 }
                                 if (pIntPoint == null)
                                 {
@@ -1384,7 +1384,7 @@ namespace AWAS
                                         ILine tmpLine3 = new LineClass();
                                         tmpLine3.FromPoint = pRivLine.FromPoint;
                                         tmpLine3.ToPoint = onPt;
-                                        ArcGIS_utils.PlaceGraphicLine((m_appl as IApplication).Document as IMxDocument, tmpLine3, (byte)255, (byte)0, (byte)0);
+                                        ArcGIS_utils.PlaceGraphicLine(m_appl.Document as IMxDocument, tmpLine3, 255, 0, 0);
                                     }
                                 }
                             }
@@ -1422,7 +1422,7 @@ namespace AWAS
         {
             trans = -1;
             transList = new List<double>();
-            if ((pTransLine != null) && ((pTransLine as ICurve).Length > 0))
+            if ((pTransLine != null) && (pTransLine.Length > 0))
                 {
                 IPoint pStart = pTransLine.FromPoint;
    
@@ -1476,7 +1476,7 @@ namespace AWAS
                 if (pTransLine != null && !(pTransLine.IsEmpty))
                 {
                     double dtrans = pTransLine.Length;
-                    if ((pTransLine != null) && ((pTransLine as ICurve).Length > 0))
+                    if ((pTransLine != null) && (pTransLine.Length > 0))
                     {
                         double dDist = dx; // set it to the pixel width.                         
                         // Starting one step before startDist and adding the step first inside the
@@ -1506,8 +1506,8 @@ namespace AWAS
 
                             }
                             // The point and label colours follow the fraction of the line sampled so far.
-                            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, qtPoint, (int)(((double)tmpDist / pTransLine.Length) * 255), 255, 0, 100, "Graphic");
-                            ArcGIS_utils.PlaceGraphicText(m_appl.Document as IMxDocument, qtPoint, transList.Count.ToString(), (int)(((double)tmpDist / pTransLine.Length) * 255), 0, 0);
+                            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, qtPoint, (int)((tmpDist / pTransLine.Length) * 255), 255, 0, 100, "Graphic");
+                            ArcGIS_utils.PlaceGraphicText(m_appl.Document as IMxDocument, qtPoint, transList.Count.ToString(), (int)((tmpDist / pTransLine.Length) * 255), 0, 0);
                         }
                     }
                 }
@@ -1540,20 +1540,19 @@ namespace AWAS
             MessageBox.Show("Illegal transmissivity value for zero value, defaulting to " + subVal + ".", "Illegal Transmissivity Value", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
-        foreach (double tmpd in transList)
+        foreach (double d in transList)
         {
-            double d = (double)tmpd;
             // Only positive samples enter both sums directly, so 1/d can never divide by zero;
             // non-positive samples count only when a positive substitute value is set.
             if (d > 0)
             {
                 totT += d;
-                totIT += (double)1 / d;
+                totIT += 1 / d;
                 tmpCount += 1;
             }
             else if (subVal > 0)
             {
-                totIT += (double)1 / (double)subVal;
+                totIT += 1 / subVal;
 
                 totT += subVal;
                 tmpCount += 1;
@@ -1642,7 +1641,7 @@ namespace AWAS
             Appl.StatusBar.set_Message(0,"Processing point "+counter.ToString()+" of "+cnt.ToString());
             pWP = pFeat.ShapeCopy as IPoint;
 
-            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, pWP, (byte)0, (byte)0, (byte)255);
+            ArcGIS_utils.PlaceGraphicPoint(m_appl.Document as IMxDocument, pWP, 0, 0, 255);
 
             results = ProcessPoint(pWP.X, pWP.Y);
             if (results == null)

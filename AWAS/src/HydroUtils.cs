@@ -188,7 +188,7 @@ namespace AWAS
 							}
 							else if (upStreamCells.Count == 1)
 							{
-								pCurrentCell = (upStreamCells[0] as IPoint);
+								pCurrentCell = upStreamCells[0];
 							}
 							else if (upStreamCells.Count > 1)
 							{
@@ -214,7 +214,7 @@ namespace AWAS
 								}
 								else
 								{
-									pCurrentCell = (upStreamCells[0] as IPoint);
+									pCurrentCell = upStreamCells[0];
 								}
 							}
 							if(pCurrentCell != null)

@@ -120,7 +120,7 @@ namespace ArcGIS_Utils
             if(layer != null) {
                 if (addToView) {
                     IActiveView aview = (pDoc as IMxDocument).ActiveView;
-                    map.AddLayer(layer as ILayer);
+                    map.AddLayer(layer);
                     aview.Refresh();
                     (pDoc as IMxDocument).UpdateContents();
                 }
@@ -189,7 +189,7 @@ namespace ArcGIS_Utils
             pSimpleLineSymbol.Style = esriSimpleLineStyle.esriSLSSolid;
             IElementProperties pElementProps = pLineElement as IElementProperties;
             pElementProps.Name = "Graphic";
-            pLineElement.Symbol = (ILineSymbol)pSimpleLineSymbol;
+            pLineElement.Symbol = pSimpleLineSymbol;
             IGraphicsContainer pGraphicsCont = pMxDoc.ActiveView as IGraphicsContainer;
             pGraphicsCont.Reset();
             pGraphicsCont.AddElement(pEle, 0);
@@ -212,7 +212,7 @@ namespace ArcGIS_Utils
             pSimpleMarkerSymbol.Color = BuildRGB(red, green, blue, trans);            
             pSimpleMarkerSymbol.Style = esriSimpleMarkerStyle.esriSMSCircle;
             pSimpleMarkerSymbol.Size = 10;
-            pCMarkerEle.Symbol = (IMarkerSymbol)pSimpleMarkerSymbol;
+            pCMarkerEle.Symbol = pSimpleMarkerSymbol;
             IElementProperties pElementProps = pMarkerElement as IElementProperties;
             pElementProps.Name = name;
             IGraphicsContainer pGraphicsCont = pMxDoc.ActiveView as IGraphicsContainer;
@@ -358,7 +358,7 @@ namespace ArcGIS_Utils
         }
         // reads the raster value at the given map location
         public static double GetGridVal(IRaster pRaster, IPoint pLoc) {
-            double gridVal = (double) -1;
+            double gridVal = -1;
             IRasterBandCollection pBands = (IRasterBandCollection) pRaster;
             IRasterBand pBand = pBands.Item(0);
             IRawPixels pRawPixels = (IRawPixels) pBand;
@@ -429,7 +429,7 @@ namespace ArcGIS_Utils
                 }
                 if (addToView) {
                     IActiveView aview = (pDoc as IMxDocument).ActiveView;
-                    map.AddLayer(pRasterLayer as ILayer);
+                    map.AddLayer(pRasterLayer);
                     aview.Refresh();
                     (pDoc as IMxDocument).UpdateContents();
                 }
@@ -807,7 +807,7 @@ namespace ArcGIS_Utils
         public static IPoint HasIntersection(IMxDocument pDoc, IPoint p1, IPoint p2, IFeatureLayer pFLayer, double dist, bool return_first) {
             IPolyline pLine = ExtendPointByDist(p1, p2, dist);
             
-            IGeometry pGeom = pLine as IGeometry;
+            IGeometry pGeom = pLine;
             // The search line takes the layer's spatial reference so the filter compares in the
             // same coordinate system.
             pGeom.SpatialReference = ((IGeoDataset) pFLayer).SpatialReference;
@@ -1254,7 +1254,7 @@ namespace ArcGIS_Utils
                 cellNorth = pRasProps.Height - 1;
 			
             IPoint pPoint = new PointClass();
-            pPoint.PutCoords((double)cellEast,(double)cellNorth);
+            pPoint.PutCoords(cellEast,cellNorth);
 			
             return pPoint;
         }
@@ -1547,7 +1547,7 @@ namespace ArcGIS_Utils
 
             // go make a feature layer
             IFeatureLayer pFLayer = new FeatureLayerClass();
-            pFLayer.FeatureClass = pTargetWs.CreateFeatureClass(layerName, pFeatureFields as IFields, null, null,
+            pFLayer.FeatureClass = pTargetWs.CreateFeatureClass(layerName, pFeatureFields, null, null,
                 esriFeatureType.esriFTSimple, "Shape", "");
             pFLayer.SpatialReference = pSpatialReference;
             pFLayer.Name = layerName;
