@@ -159,14 +159,11 @@ namespace AWAS
 								// if the file cannot be opened, nothing is written and no
 								// spreadsheet is started.
 								string strFile = strPath + "\\" + "output.csv";
-								string writeFilePath;
 								System.IO.StreamWriter F = null;
-
-								writeFilePath = strFile;
 
 								try
 								{
-									F = new System.IO.StreamWriter(writeFilePath);
+									F = new System.IO.StreamWriter(strFile);
 								}
 								catch (IOException Exc)
 								{
@@ -193,7 +190,7 @@ namespace AWAS
 									myProcess.StartInfo = new ProcessStartInfo();
 									// The path is quoted because the temp folder can contain
 									// spaces.
-									myProcess.StartInfo.Arguments = "\"" + writeFilePath + "\"";
+									myProcess.StartInfo.Arguments = "\"" + strFile + "\"";
 									myProcess.StartInfo.FileName = "excel.exe";
 									myProcess.StartInfo.UseShellExecute = true;
 									myProcess.Start();

@@ -682,11 +682,6 @@ namespace AWAS
                     pBndLayer = ArcGIS_utils.GetLayer(Map, cmbBoundary.Text);
                 }
 
-                if (HasValue(cmbTributaries))
-                {
-                    ILayer pTribLayer = ArcGIS_utils.GetLayer(Map, cmbTributaries.Text);
-                }
-
                 double tribTrans =0;
                 // TRIBS
                 if (HasValue(cmbTributaries))
@@ -862,16 +857,6 @@ namespace AWAS
                 return ret;
             }
 
-            IRasterLayer pTransGridRL;
-            IRaster pTransGrid;
-            IRasterProps pTransProps;
-            if (cmbTransGrid.SelectedIndex > 0)
-            {
-                pTransGridRL = ArcGIS_utils.GetRasterLayerFromTOC(Map, cmbTransGrid.Text);
-                pTransGrid = pTransGridRL.Raster;
-                pTransProps = pTransGrid as IRasterProps;
-            }
-
             IPoint pPt = new PointClass();
             pPt.PutCoords(x, y);
 
@@ -891,7 +876,6 @@ namespace AWAS
             IFeature closestFeat = null;
             while (pFeat != null)
             {
-                IGeometry tmpGeom = pFeat.Shape;
                 tmpPoint = new PointClass();
                 ICurve tmpCurve = pFeat.Shape as ICurve;
                 double tmpAlong = 0;
@@ -1017,22 +1001,19 @@ namespace AWAS
                 ArcGIS_utils.PlaceGraphicPolyLine(m_appl.Document as IMxDocument, pClosestLine, 255, 255, 0);
                 // The result is rounded to 0.1 map units, and the well, the river point and the
                 // line joining them are drawn in yellow.
-                double ret = Math.Round(minDist, 1);
-                return ret;
+                return Math.Round(minDist, 1);
             }
             return -1;
         }
 
         public double[] CalcDistWT(double x, double y, IFeatureLayer pRivLayer, IFeatureLayer pBndLayer, IRasterLayer pWTLayer, out IPolyline pRiverLine)
         {
-            IMap map = (m_appl.Document as IMxDocument).ActiveView as IMap;
             double[] ret = new double[2];
             ret[0] = -1;
             ret[1] = -2;
             object missing = Type.Missing;
             pRiverLine = new PolylineClass();
             IPointCollection4 pRiverLineP4 = null;
-            IPoint tmpPoint = new PointClass();
             IPoint pStart = new PointClass();
             pStart.PutCoords(x, y);
             // make sure out variables don't have anything in them.
@@ -1228,14 +1209,12 @@ namespace AWAS
 
             object ioMissing = Type.Missing;
             tmpPC.AddPoint(perpLine.FromPoint, ref ioMissing, ref ioMissing);
-            IPoint tmpPoint = perpLine.FromPoint;
             tmpPC.AddPoint(perpLine.ToPoint, ref ioMissing, ref ioMissing);
             IPolyline halfPlane = tmpPC as IPolyline;
             halfPlane.SpatialReference = (pRiverLayer as IGeoDataset).SpatialReference;
 
             IPointCollection tmpPC2 = new PolylineClass();
             tmpPC2.AddPoint(lineFromPtA.FromPoint, ref ioMissing, ref ioMissing);
-            tmpPoint = lineFromPtA.FromPoint;
             tmpPC2.AddPoint(lineFromPtA.ToPoint, ref ioMissing, ref ioMissing);
             IPolyline lineFromPtB = tmpPC2 as IPolyline;
 
@@ -1359,7 +1338,6 @@ namespace AWAS
                     {
                         IPointCollection tmpLinePC = new PolylineClass();
                         tmpLinePC.AddPoint(pBndPoints.get_Point(j), ref ioMissing, ref ioMissing);
-                        tmpPoint = lineFromPtA.FromPoint;
                         tmpLinePC.AddPoint(pBndPoints.get_Point(j + 1), ref ioMissing, ref ioMissing);
 
                         ILine lineFromPtClosest = new LineClass();

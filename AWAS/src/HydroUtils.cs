@@ -105,12 +105,8 @@ namespace AWAS
 			pBoundPt = null;
 			whichLayer = -1;
 
-			// ELEVATION GRID
-			IRaster raster;			
 			// WaterTableRL must be set before this call, otherwise flowDirRaster and the pixel
 			// blocks are null.
-			raster = WaterTableRL.Raster; 
-
 			// FLOW DIRECTION RASTER 
 			// ARC/INFO GRID BINARY REPRESENTATION OF FLOW DIRECTION
 			//      32   64   128

@@ -171,7 +171,6 @@ namespace ArcGIS_Utils
             IPointCollection pPointColl = new PolylineClass();
             object o = Type.Missing;
             pPointColl.AddPoint(pLine.FromPoint, ref o, ref o);
-            IPoint pEndPt = pLine.FromPoint;
             pPointColl.AddPoint(pLine.ToPoint, ref o, ref o);
             PlaceGraphicPolyLine(pMxDoc, pPointColl as IPolyline, red, green, blue);
         }
@@ -696,11 +695,7 @@ namespace ArcGIS_Utils
         public static string GetDocPath( IApplication pApp ) {
             ITemplates pTemplates = pApp.Templates;
             long count = pTemplates.Count;
-            string first = pTemplates[0];
             string t1 = pTemplates[(int)count - 1];
-            if(count == 3) {
-                string second = pTemplates[1];
-            }
             return t1;
         }
 
@@ -981,7 +976,6 @@ namespace ArcGIS_Utils
                 // Use line as the search geometry.
                 pPointColl = new PolylineClass();
                 pPointColl.AddPoint(pNormLine.FromPoint, ref o, ref o);
-                IPoint pEndPt2 =  pNormLine.FromPoint;
                 pPointColl.AddPoint(pNormLine.ToPoint, ref o, ref o);
             } else {
                 // This builds a rectangle dist wide across the direction and dist long ahead of
