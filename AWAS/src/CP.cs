@@ -729,7 +729,7 @@ namespace AWAS
                             // is sampled here, once, whether or not a grid is chosen.
                             CalcTrans(pLastLine, 0, false, out trans, out tmpTransList);
                             transList.AddRange(tmpTransList);
-                            rdist += intersectDists[0];
+                            rdist += intersectDists[(int)enumFeatCode.RIVER];
                         }
                         if (HasValue(cmbTransGrid)&&cmbTransGrid.Text != "")
                         {
@@ -782,8 +782,8 @@ namespace AWAS
                         intersectDists = CalcDistWT(x, y, pRiverLayer as IFeatureLayer, pBndLayer as IFeatureLayer, pWTLayer as IRasterLayer, out pRiverLine);
                         CalcTrans(pRiverLine, 0, false, out trans, out tmpTransList);
                         transList = tmpTransList;
-                        rdist = intersectDists[0];
-                        bdist = intersectDists[1];
+                        rdist = intersectDists[(int)enumFeatCode.RIVER];
+                        bdist = intersectDists[(int)enumFeatCode.BOUNDARY];
                     }
                     if (!(pRiverLine == null || pRiverLine.IsEmpty))
                     {
@@ -797,14 +797,14 @@ namespace AWAS
                             }
                         }
                         else
-                            bdist = intersectDists[1];
+                            bdist = intersectDists[(int)enumFeatCode.BOUNDARY];
                     }
                 }
             }
             // Calculate mean and harmonic mean trans
             double[] t = GetTransValues(transList);
-            harmT = Math.Round(t[1],1);
-            meanT = Math.Round(t[0],1);
+            harmT = Math.Round(t[(int)enumTransCode.HARMONIC],1);
+            meanT = Math.Round(t[(int)enumTransCode.MEAN],1);
             
             // Display results
             string unitStr;
@@ -1009,8 +1009,8 @@ namespace AWAS
         public double[] CalcDistWT(double x, double y, IFeatureLayer pRivLayer, IFeatureLayer pBndLayer, IRasterLayer pWTLayer, out IPolyline pRiverLine)
         {
             double[] ret = new double[2];
-            ret[0] = -1;
-            ret[1] = -2;
+            ret[(int)enumFeatCode.RIVER] = -1;
+            ret[(int)enumFeatCode.BOUNDARY] = -2;
             object missing = Type.Missing;
             pRiverLine = new PolylineClass();
             IPointCollection4 pRiverLineP4 = null;
@@ -1032,14 +1032,14 @@ namespace AWAS
             int whichLayer;
 
             // The first trace runs down the water-table slope from the well until it reaches one
-            // of the layers in BoundaryLayers, with the river first in the list. whichLayer == 0 is
-            // taken to mean the trace ended on the river.
+            // of the layers in BoundaryLayers, with the river first in the list, at the index of
+            // enumFeatCode.RIVER; that index in whichLayer means the trace ended on the river.
             hydroUtils.FollowAspect(pStart, true, -1, out pPath, out boundaryPoint, out whichLayer);
             if (boundaryPoint != null)
             {
-                // A trace that ended somewhere other than the river is only drawn in red; ret[0]
-                // stays -1 and the boundary branch below is skipped.
-                if (whichLayer != 0)
+                // A trace that ended somewhere other than the river is only drawn in red; the
+                // river distance stays -1 and the boundary branch below is skipped.
+                if (whichLayer != (int)enumFeatCode.RIVER)
                 {
                     if (pPath.Count > 0)
                     {
@@ -1062,7 +1062,7 @@ namespace AWAS
                     if (pPath.Count <= 2)
                     {
                         // Use the direct line, it's the same.
-                        ret[0] = CalcRiverDist(pStart.X, pStart.Y, pRivLayer, pBndLayer, out pRiverLine);
+                        ret[(int)enumFeatCode.RIVER] = CalcRiverDist(pStart.X, pStart.Y, pRivLayer, pBndLayer, out pRiverLine);
                     }
                     else
                     {
@@ -1072,13 +1072,13 @@ namespace AWAS
                             pRiverLineP4.AddPoint(pPath[i], ref missing, ref missing);
 
                         }
-                        ret[0] = pRiverLine.Length;
+                        ret[(int)enumFeatCode.RIVER] = pRiverLine.Length;
                     }
                 }
             }
             // The boundary distance depends on the river result: a trace that did not end on
             // the river sets both distances to -1.
-            if ((whichLayer == 0) && (pBndLayer != null))// not calc until we have river intersection.
+            if ((whichLayer == (int)enumFeatCode.RIVER) && (pBndLayer != null))// not calc until we have river intersection.
             {
                 List<IPoint> pPathB = new List<IPoint>();
                 if (!chkUseShortestDist.Checked)
@@ -1087,7 +1087,7 @@ namespace AWAS
                     {
                         // Clearing the river slot lets the reverse trace go across rivers, so that
                         // it stops only at the boundary.
-                        hydroUtils.BoundaryLayers[0] = null;
+                        hydroUtils.BoundaryLayers[(int)enumFeatCode.RIVER] = null;
                     }
                     int firstFlowDir = -1;
                     // When the river path is a single straight step, the reverse trace is seeded
@@ -1115,7 +1115,7 @@ namespace AWAS
                         d += pProx.ReturnDistance(pTo);
                         pFrom = pTo;
                     }
-                    ret[1] = d;
+                    ret[(int)enumFeatCode.BOUNDARY] = d;
                     // If the trace stopped before reaching the boundary, the gap is closed by a
                     // straight boundary search from the last traced point and added to the traced
                     // length; when that search finds no boundary, the distance is -1.
@@ -1130,7 +1130,7 @@ namespace AWAS
 
                         double dToBoundary = CalcBoundaryDist(line,pBndLayer,pRivLayer,out pBndLine,false);
                         if (pBndLine == null)
-                            ret[1] = -1;
+                            ret[(int)enumFeatCode.BOUNDARY] = -1;
                         else
                         {
                             ArcGIS_utils.PlaceGraphicPolyLine(m_appl.Document as IMxDocument, pBndLine, 0, 255, 255);
@@ -1138,12 +1138,12 @@ namespace AWAS
                             IPoint pTmpPoint = new PointClass();
                             pBndLine.QueryToPoint(pTmpPoint);
                             pPathB.Add(pTmpPoint);
-                            ret[1] += dToBoundary;
+                            ret[(int)enumFeatCode.BOUNDARY] += dToBoundary;
                         }
                     }
                     else if ((pPathB.Count <= 2) && (pBndLayer != null))
                     {
-                        ret[1] = CalcBoundaryDist(pRiverLine, pBndLayer, pRivLayer, out pBndLine,false);
+                        ret[(int)enumFeatCode.BOUNDARY] = CalcBoundaryDist(pRiverLine, pBndLayer, pRivLayer, out pBndLine,false);
                     }
                 }
                 else
@@ -1156,7 +1156,7 @@ namespace AWAS
                         lineP4.AddPoint(pPath[pPath.Count - 1], ref missing, ref missing);
                         if (pBndLayer != null)
                         {
-                            ret[1] = CalcBoundaryDist(line, pBndLayer, pRivLayer, out pBndLine, false);
+                            ret[(int)enumFeatCode.BOUNDARY] = CalcBoundaryDist(line, pBndLayer, pRivLayer, out pBndLine, false);
                             if ((pBndLine != null) && !(pBndLine.IsEmpty))
                             {
                                 pPathB.Add(pStart);
@@ -1169,12 +1169,12 @@ namespace AWAS
                     }
                 }
             }
-            else if (whichLayer != 0)
+            else if (whichLayer != (int)enumFeatCode.RIVER)
             {
-                ret[0] = -1;
+                ret[(int)enumFeatCode.RIVER] = -1;
                 // -1 in both entries tells callers that no water-table result exists for this
                 // start point.
-                ret[1] = -1;
+                ret[(int)enumFeatCode.BOUNDARY] = -1;
             }
             return ret;
         }
@@ -1391,8 +1391,8 @@ namespace AWAS
         {
             bool bret = CalcTrans(pRivLine, 0, false, out trans, out transList);
             double[] t = GetTransValues(transList);
-            harmT = t[1];
-            meanT = t[0];
+            harmT = t[(int)enumTransCode.HARMONIC];
+            meanT = t[(int)enumTransCode.MEAN];
             return bret;
         }
 
@@ -1500,9 +1500,8 @@ namespace AWAS
         }
     public double[] GetTransValues(List<double> transList)
     {
-        // Sized from enumTransCode, so index 0 is the arithmetic mean, 1 the harmonic mean, 3 the
-        // plain sum and 4 the sum of reciprocals; adding or reordering enum members changes this
-        // layout.
+        // Sized from and indexed by enumTransCode: the arithmetic and harmonic means, the plain sum
+        // and the sum of reciprocals; POINT stays 0.
         double[] trans = new double[Enum.GetValues(typeof(enumTransCode)).GetLength(0)];
         double totT = 0;
         double totIT = 0;
@@ -1537,14 +1536,14 @@ namespace AWAS
             }
         }
         // An empty list, or one with no usable samples, yields 0 for both means rather than NaN.
-        trans[1] = 0;
-        trans[0] = 0;
+        trans[(int)enumTransCode.HARMONIC] = 0;
+        trans[(int)enumTransCode.MEAN] = 0;
         if (totIT > 0)
-            trans[1] = Math.Round(tmpCount / totIT, 1);
+            trans[(int)enumTransCode.HARMONIC] = Math.Round(tmpCount / totIT, 1);
         if (totT > 0 && tmpCount > 0)
-            trans[0] = Math.Round(totT / tmpCount, 1);
-        trans[4] = totIT;
-        trans[3] = totT;
+            trans[(int)enumTransCode.MEAN] = Math.Round(totT / tmpCount, 1);
+        trans[(int)enumTransCode.HARM_SUM] = totIT;
+        trans[(int)enumTransCode.SUM] = totT;
         return trans;
     }
     public double UnitConv
