@@ -731,7 +731,7 @@ namespace AWAS
                             transList.AddRange(tmpTransList);
                             rdist += intersectDists[(int)enumFeatCode.RIVER];
                         }
-                        if (HasValue(cmbTransGrid)&&cmbTransGrid.Text != "")
+                        if (HasValue(cmbTransGrid))
                         {
                             CalcTrans(pRiverLine, 0, false, out trans, out tmpTransList);
                             transList.AddRange(tmpTransList);
@@ -771,7 +771,7 @@ namespace AWAS
                         rdist = CalcRiverDist(x, y, pRiverLayer as IFeatureLayer, pBndLayer as IFeatureLayer, out pRiverLine);
                         // The samples are taken only when a direct, unobstructed line to the river
                         // exists.
-                        if (HasValue(cmbTransGrid)&&cmbTransGrid.Text != "" && !(pRiverLine == null || pRiverLine.IsEmpty))
+                        if (HasValue(cmbTransGrid) && !(pRiverLine == null || pRiverLine.IsEmpty))
                         {
                             CalcTrans(pRiverLine, out trans, out harmT, out meanT, out transList);
                         }
